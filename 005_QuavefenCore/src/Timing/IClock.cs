@@ -1,0 +1,10 @@
+namespace Quavefen.Core.Timing;
+
+/// <summary>
+/// Source of time, replaceable in tests.
+/// </summary>
+public interface IClock
+{
+    /// <summary>Current time in milliseconds.</summary>
+    long Now { get; }
+}
