@@ -12,4 +12,10 @@ public enum TraceStage
     CacheHit, CacheMiss, TtsRequested, TtsStarted, FirstAudioChunk, AudioHandedToDevice,
     PlaybackStarted, PlaybackCompleted, PlaybackInterrupted, PlaybackDropped,
     SourceChanged, Warning, Error,
+    Capture, RawText = ObservationReceived, Filtering = DialogueFiltered, DeduplicationPending,
+    Duplicate = DuplicateSuppressed, LineCleared = DialogueCleared, CacheValidation, QualityGate,
+    SpeakerResolved = SpeakerAssigned, TtsEnqueue = TtsRequested, TtsFirstAudio = FirstAudioChunk,
+    AudioReady, AudioPlaybackStart = PlaybackStarted, AudioPlaybackEnd = PlaybackCompleted,
+    Interrupted = PlaybackInterrupted, Dropped = PlaybackDropped, Speech, SourceReady, SourceFailed,
+    VoicePack, Diagnostics, System, Info,
 }

@@ -82,6 +82,9 @@ public sealed class CrossSourceDeduplicator
         return DedupDecision.Unique;
     }
 
+    /// <summary>Drop the record of one line, so it no longer claims its twins.</summary>
+    public void Forget(string sourceId, long lineId) => _recent.RemoveAll(r => r.SourceId == sourceId && r.LineId == lineId);
+
     /// <summary>Drop every record.</summary>
     public void Reset() => _recent.Clear();
 

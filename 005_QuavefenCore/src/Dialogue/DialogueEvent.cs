@@ -26,6 +26,10 @@ public sealed record DialogueEvent
     public required LineTimeline Timeline { get; init; }
     public long TraceId { get; init; }
     public string? Reason { get; init; }
+    /// <summary>Held by a watchdog source before the line finished being read.</summary>
+    public bool Early { get; init; }
+    /// <summary>The blocks of the observation the line came with, where a source hands them on.</summary>
+    public IReadOnlyList<TextBlock> Blocks { get; init; } = [];
 
     /// <summary>
     /// Committed events print their segment rather than the whole text, matching what that event

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Quavefen.Core.Events;
 using Quavefen.Core.Text;
 
 namespace Quavefen.Core.Dialogue;

@@ -207,6 +207,85 @@ public sealed partial class SubtitleStabilizer
     }
 
 
+    /// <summary>
+    /// One channel's reading. A new text starts (or re-adopts) a line; a reading that extends the
+    /// line is growth and measures the typewriter cadence; OCR jitter of the same line and partial
+    /// re-reads keep the line; anything else replaces it. Commits are left to the timers.
+    /// </summary>
+    private void Observe(string name, TextBlock block, long now, long changeTs, bool fresh, List<DialogueEvent> events)
+    {
+        var text = TextNorm.Clean(block.Text);
+        var key = TextNorm.Key(text);
+        // Punctuation or markup alone is no line, and no proof that the current one is gone.
+        if (key.Length == 0) return;
+        var changedAt = Math.Min(changeTs, now);
+
+        if (!_channels.TryGetValue(name, out var ch))
+        {
+            ch = StartLine(name, block, text, key, now, changeTs);
+            _channels[name] = ch;
+            EmitCandidate(name, ch, events);
+            return;
+        }
+
+        ch.LastSeen = now;
+        ch.AbsentSince = null;
+        ch.Misses = 0;
+
+        if (key == ch.Key || (key.Length < ch.Key.Length && ch.Key.StartsWith(key, StringComparison.Ordinal)))
+        {
+            // The same line again, or a partial re-read of it: the longer reading stays. Only a
+            // fresh read of the screen confirms it.
+            if (key == ch.Key) { ch.Text = text; ch.Block = block; }
+            if (fresh) ch.Confirmations++;
+            ch.BestConfidence = Math.Max(ch.BestConfidence, block.Confidence);
+            return;
+        }
+
+        if (TextNorm.IsGrowth(ch.Key, key))
+        {
+            // Typewriter growth: the cadence of the reveal sets the settle time.
+            var interval = Math.Max(0, MonoClock.ToMs(changedAt - ch.LastChange));
+            var added = key.Length - ch.Key.Length;
+            ch.GrowthIntervalMs = ch.GrowthSteps == 0 ? interval : 0.5 * ch.GrowthIntervalMs + 0.5 * interval;
+            ch.GrowthCharsPerStep = ch.GrowthSteps == 0 ? added : 0.5 * ch.GrowthCharsPerStep + 0.5 * added;
+            ch.GrowthSteps++;
+            ch.TypewriterChannel = true;
+            _typewriterChannels.Add(name);
+            ch.Text = text; ch.Key = key; ch.Block = block;
+            ch.LastChange = changedAt;
+            ch.Timeline.FullTextSeen = now;
+            // A grown reading is a new read that needs its own confirmation.
+            ch.Confirmations = 1;
+            ch.BestConfidence = Math.Max(ch.BestConfidence, block.Confidence);
+            // A line that was committed and grows again has an uncommitted remainder now.
+            ch.Finished = false;
+            EmitCandidate(name, ch, events);
+            return;
+        }
+
+        if (TextNorm.SameLine(ch.Key, key))
+        {
+            // OCR jitter of the same line: the more confident reading wins, and it confirms.
+            if (block.Confidence >= ch.BestConfidence)
+            {
+                ch.Text = text; ch.Key = key; ch.Block = block;
+                ch.BestConfidence = block.Confidence;
+            }
+            if (fresh) ch.Confirmations++;
+            return;
+        }
+
+        // Another line replaced this one in the same channel.
+        EndLine(name, ch, now, events, replaced: true);
+        Remember(name, ch, now, replaced: true);
+        _channels.Remove(name);
+        var next = StartLine(name, block, text, key, now, changeTs);
+        _channels[name] = next;
+        EmitCandidate(name, next, events);
+    }
+
+
     private void EmitCandidate(string name, Channel ch, List<DialogueEvent> events)
     {
         if (ch.CandidateSent) return;

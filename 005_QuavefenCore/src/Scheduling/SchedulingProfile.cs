@@ -16,4 +16,8 @@ public enum SchedulingMode
 /// <summary>
 /// The lifecycle state of an utterance.
 /// </summary>
-public enum UtteranceState { Pending, Ready, Playing, Finished, Interrupted, Dropped }
+public enum UtteranceState
+{
+    Pending, Ready, Playing, Finished, Interrupted, Dropped,
+    Played = Finished, Skipped = Dropped, Abandoned = Dropped,
+}

@@ -1,3 +1,5 @@
+using Quavefen.Core.Dialogue;
+
 namespace Quavefen.Core.Speakers;
 
 /// <summary>CIE L*a*b* colour. The voice-identity space: distances approximate perceived colour difference.</summary>

@@ -11,6 +11,7 @@ public sealed record VoiceSettings
     public double Speed { get; init; } = 1;
     public double PitchSemitones { get; init; }
     public double Gain { get; init; } = 1;
+    public Presentation Gender { get; init; }
 
     /// <summary>True if the user picked this voice — never auto-overwrite.</summary>
     public bool UserChosen { get; init; }

@@ -12,6 +12,9 @@ public sealed class FilterRules
     public HashSet<string> ExcludedKeys { get => _keys; init => _keys = value; }
     public List<string> ExcludedPatterns { get; init; } = new();
 
+    /// <summary>The shared rule set with nothing excluded.</summary>
+    public static FilterRules Default { get; } = new();
+
     private volatile HashSet<string> _keys = new(StringComparer.Ordinal);
     private List<Regex>? _compiled;
 

@@ -73,6 +73,8 @@ public static partial class SpeakerLabelParser
         return Parse(string.Join(" ", lines));
     }
 
+    public static bool LooksLikeName(string candidate, out string name) => LooksLikeName(candidate, false, out name);
+
     public static bool LooksLikeName(string candidate, bool bracketed, out string name)
     {
         name = candidate.Trim().Trim('"', '\'', '„', '“', '*');

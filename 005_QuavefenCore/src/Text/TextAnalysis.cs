@@ -6,4 +6,4 @@ public enum LabelStyle { None, Colon, Bracket, Dash, Line }
 /// <summary>
 /// Only Dialogue is speech; the rest classify on-screen text.
 /// </summary>
-public enum TextCategory { Dialogue, Menu, Hud, Prompt, Notification, Garbage }
+public enum TextCategory { Unknown, Dialogue, Menu, Hud, Prompt, Notification, Garbage }
