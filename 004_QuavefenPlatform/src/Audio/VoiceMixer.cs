@@ -1,12 +1,12 @@
 using System.Collections.Concurrent;
-using Quavefen.Core;
 using Quavefen.Core.Timing;
 
 namespace Quavefen.Platform.Audio;
 
 public enum PlaybackState
 {
-    Waiting, Playing, Paused, Stopping, Finished, Stopped
+    Waiting, Playing, Paused, Stopping, Finished, Stopped,
+    Completed = Finished,
 }
 
 public sealed class VoiceMixer

@@ -156,7 +156,7 @@ public sealed class DxgiDuplicationCapture : ICaptureBackend
             }
             _context.CopySubresourceRegion(_staging!, 0, 0, 0, 0, _latest!, 0,
                 new Vortice.Mathematics.Box { Left = r.X, Top = r.Y, Right = r.X + r.Width, Bottom = r.Y + r.Height, Front = 0, Back = 1 });
-            var map = _context.Map(_staging!, 0, MapMode.Read, MapFlags.None);
+            var map = _context.Map(_staging!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
             // RowPitch can exceed Width*4, so it is passed through rather than assumed.
             try { image = ImageOps.FromMapped(map.DataPointer, (int)map.RowPitch, r.Width, r.Height, scale, LatestFrameTime, r, ClientSize.Width, ClientSize.Height); }
             finally { _context.Unmap(_staging!, 0); }

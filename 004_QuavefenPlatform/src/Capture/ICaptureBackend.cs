@@ -1,9 +1,13 @@
-using Quavefen.Core;
-using Quavefen.Core.Geometry;
-
 namespace Quavefen.Platform.Capture;
 
-public enum CaptureStatus { Ok, NoNewFrame, WindowMinimized, WindowGone, Blocked, Failed }
+/// <summary>
+/// No new frame yet is a transient failure; Minimized names WindowMinimized.
+/// </summary>
+public enum CaptureStatus
+{
+    Ok, NoNewFrame, WindowMinimized, WindowGone, Blocked, Failed, DuplicationLost,
+    TransientFailure = NoNewFrame, Minimized = WindowMinimized,
+}
 
 /// <summary>
 /// Disposable, so whoever creates a backend ends it with Dispose.

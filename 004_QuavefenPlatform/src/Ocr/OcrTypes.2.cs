@@ -16,3 +16,6 @@ public readonly record struct BoxF(float X, float Y, float W, float H)
 
 public sealed record OcrWord(string Text, BoxF Box);
 public sealed record OcrLine(string Text, IReadOnlyList<OcrWord> Words, BoxF Box);
+
+/// <summary>What one recognition pass read, and how long it took.</summary>
+public sealed record OcrOutput(IReadOnlyList<OcrLine> Lines, double ElapsedMs);

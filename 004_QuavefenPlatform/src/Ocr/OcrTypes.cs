@@ -2,9 +2,6 @@ using Quavefen.Core.Dialogue;
 
 namespace Quavefen.Platform.Ocr;
 
-/// <summary>One recognized visual line.</summary>
-public sealed record OcrLine(string Text, BoxF Box, TextColor? Color, float Confidence);
-
 /// <summary>A recognized visual block of lines.</summary>
 public sealed record OcrBlock
 {
