@@ -64,7 +64,7 @@ public sealed class SpeechSynthesizer : IDisposable
     public string ModelKey => _engine.ModelKey;
     public string DeviceLabel => _engine.Device == InferenceDevice.DirectMl ? "GPU (DirectML)" : $"CPU ({ArticulinoEngine.ProcessThreads} Threads)";
     public string? FallbackReason { get; private set; }
-    public (int Warm, int Eager, string Error) GpuStatus
+    public (int Ready, int Total, string? Error) GpuStatus
     {
         get { var e = _engine; var (warm, eager) = e.GpuBucketStatus; return (warm, eager, e.GpuError); }
     }

@@ -1,5 +1,4 @@
 using Quavefen.Tts.Articulino;
-using Quavefen.Core.Audio;
 using Quavefen.Tts.Models;
 
 namespace Quavefen.Tts;

@@ -48,7 +48,7 @@ public sealed class ArticulinoEngine : IDisposable
     private static bool s_envCreated;
     private static int s_envThreads;
 
-    private static readonly int SpaceId = Letters.Char.IndexOf(' ') + 1;
+    private static readonly int SpaceId = Letters.Charset.IndexOf(' ') + 1;
 
     public ArticulinoConfig Config => _c;
 
@@ -370,7 +370,7 @@ public sealed class ArticulinoEngine : IDisposable
             var start = lead;
             if (_o.LeadingPause)
             {
-                var onset = Dsp.FindOnset(wave.AsSpan(lead, end - lead));
+                var onset = Dsp.FindOnset(wave.AsSpan(lead, end - lead), 0.01f);
                 // Starts 15 ms before the detected speech onset, so the added leading pause is cut
                 // away without clipping the first sound.
                 start = lead + Math.Max(0, onset - _c.SampleRate * 15 / 1000);
@@ -451,7 +451,7 @@ public sealed class ArticulinoEngine : IDisposable
     /// </summary>
     private static (int First, int Last) StressTokens(List<int> tokens, List<int> ids)
     {
-        const string letters = Letters.Char;
+        const string letters = Letters.Charset;
         var word = new string(tokens.Select(t => ids[t] >= 1 && ids[t] <= letters.Length ? letters[ids[t] - 1] : '?').ToArray());
         static bool Vowel(char c) => "aeiouäöüy".IndexOf(c) >= 0;
         var skip = 0;
@@ -524,7 +524,7 @@ public sealed class ArticulinoEngine : IDisposable
         // slot d[0] is removed first, then the samples cut from the start. An index of token + 1
         // marks where the token begins, and token + 2 marks where it ends.
         int S(int dIndex) => (int)Math.Round((cum[Math.Min(dIndex, d.Length)] - d[0]) * spu) - cut;
-        bool Core(int t) => ids[t] >= 1 && ids[t] <= Letters.Char.Length && "aeiouäöüy".IndexOf(Letters.Char[ids[t] - 1]) >= 0;
+        bool Core(int t) => ids[t] >= 1 && ids[t] <= Letters.Charset.Length && "aeiouäöüy".IndexOf(Letters.Charset[ids[t] - 1]) >= 0;
 
         var spans = new Dictionary<int, Intonation.WordSpan>();
         foreach (var (word, tokens) in words)

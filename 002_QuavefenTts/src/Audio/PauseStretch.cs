@@ -10,7 +10,7 @@ public static class PauseStretch
     {
         if (addMs <= 0 || originalPausesMs.Count == 0) return (x, 0);
         // longest pauses of the take paired with the longest original pauses
-        var speech = SpeechActivity.Detect(x, rate, thresholdDb: 32, minGapMs: 150);
+        var speech = SpeechActivity.Detect(x, rate, rangeDb: 32, bridgeMs: 150);
         // Gaps between consecutive speech spans, with the longest first, as many as there are
         // originals.
         var pauses = speech.Take(Math.Max(0, speech.Count - 1)).Select((_, i) => (start: speech[i].EndMs, end: speech[i + 1].StartMs))

@@ -1,13 +1,14 @@
 namespace Quavefen.Core.Speech;
 
 /// <summary>Reading style for speech.</summary>
-/// <summary>
-/// Neutral is the plain voice for every part: Normal and Speaking name the same value. Auto lets the
-/// synthesizer pick; the rest are styles of the offline engines and the voice shaping.
-/// </summary>
+/// <remarks>
+/// Neutral is the plain voice for every part: Normal, Speaking and Auto (a request that names no
+/// style) are the same value. The rest are styles of the delivery, the offline engines and the
+/// voice shaping.
+/// </remarks>
 public enum SpeechStyle
 {
     Neutral, Urgent, Angry, Excited, Sad, Calm, Whisper,
-    Auto, Happy, Emphatic, Serious, Fearful, Alarm, House, Overlay, Radio, Telephone,
-    Normal = Neutral, Speaking = Neutral,
+    Happy, Emphatic, Serious, Fearful, Alarm, House, Overlay, Radio, Telephone,
+    Normal = Neutral, Speaking = Neutral, Auto = Neutral,
 }
