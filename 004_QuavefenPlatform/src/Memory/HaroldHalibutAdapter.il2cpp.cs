@@ -216,7 +216,7 @@ public sealed class HaroldHalibutAdapter : IMemoryAdapter
         {
             // AC.Options keeps the settings in a static AC.OptionsData; the speech volume is a fraction from 0 to 1.
             var oc = rt.Metadata.FindType("AC", "Options");
-            if (oc < 0 || rt.GetClass(oc, out var cls) != Il2CppClassState.Valid) return null;
+            if (oc < 0 || rt.GetClass(oc, out var cls) != Il2CppClassState.Loaded) return null;
             foreach (var (_, obj, type) in Inspector.StaticReferences(cls))
                 if (type == "AC.OptionsData" && Inspector.FloatField(obj, "speechVolume") is { } v && v is >= 0f and <= 1f) return v;
             return null;
@@ -383,7 +383,7 @@ public sealed class HaroldHalibutAdapter : IMemoryAdapter
         private int Language(Il2CppInspector ins)
         {
             var oc = rt.Metadata.FindType("AC", "Options");
-            if (oc < 0 || rt.GetClass(oc, out var cls) != Il2CppClassState.Valid) return 0;
+            if (oc < 0 || rt.GetClass(oc, out var cls) != Il2CppClassState.Loaded) return 0;
             foreach (var (_, obj, type) in ins.StaticReferences(cls))
                 if (type == "AC.OptionsData" && ins.IntField(obj, "language") is { } v && v is >= 0 and < MaxLines) return v;
             return 0;
@@ -449,8 +449,8 @@ public sealed class HaroldHalibutAdapter : IMemoryAdapter
             if (rt.Field(_speechClass, "log") is not { IsStatic: false } lg || !rt.FieldTypeIs(lg, model.SpeechLog)) return Invalid("AC.Speech.log");
             // Each required field is also checked for its IL2CPP type, so a field of the same name
             // but another type counts as a mismatch instead of being read wrongly.
-            if (rt.Field(_speechClass, "isAlive") is not { TypeEnum: IL2CPP.IL2CPP_TYPE_BOOLEAN } alive) return Invalid("AC.Speech.isAlive");
-            if (rt.Field(speechLogClass, "fullText") is not { TypeEnum: IL2CPP.IL2CPP_TYPE_STRING } full) return Invalid("AC.SpeechLog.fullText");
+            if (rt.Field(_speechClass, "isAlive") is not { TypeEnum: Il2CppField.TypeBoolean } alive) return Invalid("AC.Speech.isAlive");
+            if (rt.Field(speechLogClass, "fullText") is not { TypeEnum: Il2CppField.TypeString } full) return Invalid("AC.SpeechLog.fullText");
 
             _speechList = sp;
             _log = lg;
@@ -458,12 +458,12 @@ public sealed class HaroldHalibutAdapter : IMemoryAdapter
             _fullText = full;
             // displayText and isBackground are optional: either name form is accepted, and without
             // them the reader shows fullText and treats every line as foreground.
-            _displayText = rt.Field(_speechClass, AdventureCreatorModel.DisplayTextNames) is { TypeEnum: IL2CPP.IL2CPP_TYPE_STRING } d ? d : null;
-            _background = rt.Field(_speechClass, AdventureCreatorModel.BackgroundNames) is { TypeEnum: IL2CPP.IL2CPP_TYPE_BOOLEAN } b ? b : null;
+            _displayText = rt.Field(_speechClass, AdventureCreatorModel.DisplayTextNames) is { TypeEnum: Il2CppField.TypeString } d ? d : null;
+            _background = rt.Field(_speechClass, AdventureCreatorModel.BackgroundNames) is { TypeEnum: Il2CppField.TypeBoolean } b ? b : null;
 
             // Optional: the speaker's name and the line ID in the log.
-            _speakerName = rt.Field(speechLogClass, "speakerName") is { TypeEnum: IL2CPP.IL2CPP_TYPE_STRING } sn ? sn : null;
-            _lineId = rt.Field(speechLogClass, "lineID") is { TypeEnum: IL2CPP.IL2CPP_TYPE_I4 } l ? l : null;
+            _speakerName = rt.Field(speechLogClass, "speakerName") is { TypeEnum: Il2CppField.TypeString } sn ? sn : null;
+            _lineId = rt.Field(speechLogClass, "lineID") is { TypeEnum: Il2CppField.TypeI4 } l ? l : null;
 
             diag.Structure["kickStarterField"] = _dialogStatic.Name;
             diag.Structure["speechFields"] = $"log +0x{lg.Offset:X}, isAlive +0x{alive.Offset:X}, displayText {(_displayText is { } dt ? "+0x" + dt.Offset.ToString("X") : "-")}, isBackground {(_background is { } bg ? "+0x" + bg.Offset.ToString("X") : "-")}";
@@ -617,7 +617,7 @@ public sealed class HaroldHalibutAdapter : IMemoryAdapter
             lock (_listLayouts!)
                 if (_listLayouts.TryGetValue(cls, out var cached)) return cached;
 
-            if (rt.Field(cls, "_items") is not { IsStatic: false } items || rt.Field(cls, "_size") is not { IsStatic: false, TypeEnum: IL2CPP.IL2CPP_TYPE_I4 } size)
+            if (rt.Field(cls, "_items") is not { IsStatic: false } items || rt.Field(cls, "_size") is not { IsStatic: false, TypeEnum: Il2CppField.TypeI4 } size)
                 return null;
             lock (_listLayouts) _listLayouts[cls] = (items.Offset, size.Offset);
             return (items.Offset, size.Offset);

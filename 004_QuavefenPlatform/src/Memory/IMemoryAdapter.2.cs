@@ -18,7 +18,7 @@ public interface IMemoryAdapter
     AdapterProbe Probe(GameIdentity game, GameWindow window);
 
     /// <summary>Connect to an already-probed process. Return null on any failure.</summary>
-    IMemoryDialogueReader? Attach(ProcessMemory memory, CancellationToken ct);
+    IMemoryDialogueReader? Attach(ProcessMemory memory, CancellationToken ct = default);
 }
 
 /// <summary>A connected reader over one game process.</summary>
@@ -28,6 +28,6 @@ public interface IMemoryDialogueReader : IDisposable
     /// The caller that got this reader from Attach disposes it. Attach returns null rather than
     /// throwing on failure.
     /// </summary>
-    MemoryDialogue Read();
+    MemoryDialogue? Read();
     AdapterDiagnostics Diagnostics { get; }
 }

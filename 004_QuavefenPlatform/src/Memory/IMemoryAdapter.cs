@@ -41,42 +41,6 @@ public sealed record MemoryDialogue
 }
 
 /// <summary>
-/// A per-game decoder that reads live state out of a specific process. The
-/// generic core (ProcessMemory, PeFile, patterns) lives in this project; one
-/// adapter per game lives alongside it. An adapter never hooks the game or
-/// writes to it - it only reads - and carries the version/platform
-/// identification it was written against. Version drift must fail loudly
-/// (<see cref="AdapterIncompatibleException"/>), never silently misread.
-/// </summary>
-public interface IMemoryAdapter
-{
-    /// <summary>
-    /// Stable identifier; copied into AdapterDiagnostics.AdapterId so orchestrated runs can tell
-    /// adapters apart.
-    /// </summary>
-    string Id { get; } // e.g. "textest", "stardew", "haroldhalibut".
-    string DisplayName { get; }
-
-    /// <summary>True when this adapter targets the given executable file name (case-insensitive, no path).</summary>
-    bool CanHandle(string exeFileName);
-
-    /// <summary>
-    /// Validates the process is the exact build this adapter supports and
-    /// resolves anchors. Throws AdapterIncompatibleException on drift.
-    /// </summary>
-    void Attach(ProcessMemory memory);
-
-    /// <summary>Current dialogue; null when this game/adapter cannot provide one.</summary>
-    MemoryDialogue ReadDialogue();
-
-    /// <summary>
-    /// Health and counters for this adapter; expected to stay readable after a failed Attach, since
-    /// the exception carries the same kind of object.
-    /// </summary>
-    AdapterDiagnostics Diagnostics { get; }
-}
-
-/// <summary>
 /// Machine-readable adapter health, verification, error codes, timing and
 /// decoded-structure summaries for orchestrated runs.
 /// </summary>

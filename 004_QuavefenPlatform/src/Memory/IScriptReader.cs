@@ -7,6 +7,6 @@ public interface IScriptReader
     /// <summary>
     /// The token lets the caller abandon a long script read.
     /// </summary>
-    IReadOnlyList<ScriptLine> ReadScript(CancellationToken ct);
+    IReadOnlyList<ScriptLine> ReadScript(CancellationToken ct = default);
     string ScriptLanguage { get; }
 }

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.RegularExpressions;
-using Quavefen.Core.Models;
 
 namespace Quavefen.Platform.Memory;
 
@@ -113,11 +112,11 @@ public sealed class Il2CppProbe : IDisposable
         if (!HasAdventureCreator) { root["note"] = "no AC.KickStarter in this game: see types.json for its dialogue-related types"; return root; }
         // The type can exist in metadata while its class is not yet initialised, so this is
         // checked on every snapshot instead of once at open.
-        if (_rt.GetClass(_kickStarter, out var ks) != IL2CppResult.OK) { root["note"] = "AC.KickStarter not loaded yet (title screen?)"; return root; }
+        if (_rt.GetClass(_kickStarter, out var ks) != Il2CppClassState.Loaded) { root["note"] = "AC.KickStarter not loaded yet (title screen?)"; return root; }
 
         root["kickStarterStatics"] = _ins.Statics(ks, 0, new Il2CppInspector.Budget(800));
         var refs = _ins.StaticReferences(ks);
-        var reachable = _ins.Reachable(refs.Select(h => ("KickStarter." + h.Name, h.Obj)), 2, MaxActions);
+        var reachable = _ins.Reachable(refs.Select(h => ("KickStarter." + h.Name, h.Object)), 2, MaxActions);
         root["reachableObjects"] = reachable.Select(r => new { r.Path, r.Class }).ToList();
 
         var managers = new Dictionary<string, object?>();
@@ -137,12 +136,12 @@ public sealed class Il2CppProbe : IDisposable
 
         // A default tuple has a zero Obj, so the zero test covers the case where no SpeechManager
         // was reached.
-        if (reachable.FirstOrDefault(r => r.Class == "AC.SpeechManager").Obj is { } sm && sm != 0)
+        if (reachable.FirstOrDefault(r => r.Class == "AC.SpeechManager").Address is { } sm && sm != 0)
             root["speechManager"] = SpeechManager(sm);
 
         // Options statics, when the class is loaded.
         var optionsClass = Metadata.FindType("AC", "Options");
-        if (optionsClass >= 0 && _rt.GetClass(optionsClass, out var optionsKlass) == IL2CppResult.OK)
+        if (optionsClass >= 0 && _rt.GetClass(optionsClass, out var optionsKlass) == Il2CppClassState.Loaded)
             root["optionsStatics"] = _ins.Statics(optionsKlass, 1, new Il2CppInspector.Budget(MaxActions));
 
         root["sample"] = Sample()?.Export;
@@ -176,7 +175,7 @@ public sealed class Il2CppProbe : IDisposable
     {
         // Null here means neither signature nor export exists, which Snapshot passes on as a null
         // sample.
-        if (!HasAdventureCreator || _rt.GetClass(_kickStarter, out var ks) != IL2CppResult.OK) return null;
+        if (!HasAdventureCreator || _rt.GetClass(_kickStarter, out var ks) != Il2CppClassState.Loaded) return null;
         var refs = _ins.StaticReferences(ks);
         var export = new Dictionary<string, object?>();
         // One budget is shared by every object in this sample, so speeches read first can use up
@@ -185,10 +184,10 @@ public sealed class Il2CppProbe : IDisposable
 
         // Dialog.speechList: the speeches the Dialog holds, with their speakers.
         var dialog = refs.FirstOrDefault(h => h.Class == "AC.Dialog");
-        if (dialog.Obj != 0)
+        if (dialog.Object != 0)
         {
             var speeches = new List<object?>();
-            foreach (var sp in _ins.ListItems(_ins.RefField(dialog.Obj, "speechList"), MaxSpeeches))
+            foreach (var sp in _ins.ListItems(_ins.RefField(dialog.Object, "speechList"), MaxSpeeches))
             {
                 var report = _ins.Object(sp, 0, budget);
                 if (report is not null)
@@ -203,10 +202,10 @@ public sealed class Il2CppProbe : IDisposable
 
         // ActionListManager.activeLists: the lists running in this scene, with bounded action windows.
         var alm = refs.FirstOrDefault(h => h.Class == "AC.ActionListManager");
-        if (alm.Obj != 0)
+        if (alm.Object != 0)
         {
             var lists = new List<object?>();
-            foreach (var al in _ins.ListItems(_ins.RefField(alm.Obj, "activeLists"), MaxActiveLists))
+            foreach (var al in _ins.ListItems(_ins.RefField(alm.Object, "activeLists"), MaxActiveLists))
             {
                 var report = new Dictionary<string, object?> { ["activeList"] = _ins.Object(al, 0, budget) };
                 // Read whichever of actionList / actionListAsset is set.

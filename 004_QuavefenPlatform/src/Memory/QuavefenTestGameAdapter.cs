@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Text;
-using Quavefen.Core.Platform;
 using Quavefen.Core.Profiles;
 using Quavefen.Core.Script;
 using Quavefen.Platform.Games;
@@ -169,6 +168,53 @@ public sealed class QuavefenTestGameAdapter : IMemoryAdapter
             }
             _diag.Structure["scriptLines"] = result.Count.ToString();
             return result;
+        }
+
+        private const int UpcomingMax = 3;
+
+        /// <summary>
+        /// The line on screen. Root: +24 the write sequence the game bumps around every update,
+        /// +28 flags (bit 0 visible, bit 1 fully revealed), +40 the current line. Manager: +4 the
+        /// revealed characters, +8 the current line's index in the script (v3). Line header: +4
+        /// id, +8 colour (0xAARRGGBB). A sequence that moved during the read is a torn read.
+        /// </summary>
+        public MemoryDialogue? Read()
+        {
+            _diag.Reads++;
+            if (_manager == 0 && ResolveManager() == 0) { _diag.FailedReads++; return null; }
+            Span<byte> root = stackalloc byte[48];
+            if (!_mem.TryRead(_root, root)) { _diag.FailedReads++; return null; }
+            var sequence = BinaryPrimitives.ReadUInt32LittleEndian(root[24..]);
+            var flags = BinaryPrimitives.ReadUInt32LittleEndian(root[28..]);
+            if ((flags & 1) == 0) return new MemoryDialogue { Visible = false };
+
+            var current = (nint)BinaryPrimitives.ReadInt64LittleEndian(root[40..]);
+            Span<byte> head = stackalloc byte[16];
+            var line = current == 0 ? null : ReadLine(current);
+            if (line is null || !_mem.TryRead(current, head)) { _diag.InvalidStructures++; return null; }
+            var complete = (flags & 2) != 0;
+            var text = line.Text;
+            if (!complete && _mem.TryRead<uint>(_manager + 4, out var revealed) && revealed < text.Length)
+                text = text[..(int)revealed];
+
+            var upcoming = new List<UpcomingLine>();
+            if (_version >= 3 && _mem.TryRead<int>(_manager + 8, out var index) && index >= 0
+                && _mem.TryRead<uint>(_manager + 40, out var count) && _mem.TryRead<ulong>(_manager + 48, out var lines) && lines != 0)
+            {
+                for (var i = index + 1; i < Math.Min(count, (long)index + 1 + UpcomingMax); i++)
+                    if (_mem.TryReadPointer((nint)lines + i * 8, out var next) && ReadLine(next) is { } u) upcoming.Add(u);
+            }
+
+            // The game rewrote the state while it was read: the pieces may not belong together.
+            if (!_mem.TryRead<uint>(_root + 24, out var after) || after != sequence) { _diag.TornReads++; return null; }
+            return new MemoryDialogue
+            {
+                Visible = true, Text = text, FullText = line.Text, Speaker = line.Speaker,
+                ColorArgb = BinaryPrimitives.ReadUInt32LittleEndian(head[8..]) is var c and not 0 ? c : null,
+                Complete = complete || text.Length == line.Text.Length,
+                LineKey = BinaryPrimitives.ReadInt32LittleEndian(head[4..]),
+                Upcoming = upcoming,
+            };
         }
 
         private nint _manager;

@@ -1,4 +1,3 @@
-using Quavefen.Core.Platform;
 using Quavefen.Core.Profiles;
 using Quavefen.Platform.Games;
 
@@ -28,9 +27,9 @@ public static class UnityLocalization
         var tables = new List<Table>();
         // A missing settings type or class yields an empty list rather than an error.
         var typeIndex = rt.Metadata.FindType(Namespace, SettingsType);
-        if (typeIndex < 0 || rt.GetClass(typeIndex, out var k) != Il2CppError.Success)
+        if (typeIndex < 0 || rt.GetClass(typeIndex, out var k) != Il2CppClassState.Loaded)
             return tables;
-        var instance = ins.StaticReferences(k).FirstOrDefault(s => s.Name == "s_Instance").Address;
+        var instance = ins.StaticReferences(k).FirstOrDefault(s => s.Name == "s_Instance").Object;
         var db = ins.RefField(instance, "m_StringDatabase");
         var ops = ins.RefField(db, "<TableOperations>k__BackingField", "TableOperations");
         if (ops == 0) return tables;
