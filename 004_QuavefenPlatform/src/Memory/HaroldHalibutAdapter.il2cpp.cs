@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
-using Quavefen.Core;
 using Quavefen.Core.Profiles;
 using Quavefen.Platform.Games;
 
