@@ -67,7 +67,7 @@ public sealed class ArticulinoEngine : IDisposable
     /// Builds the process wide ONNX environment (thread pool) on the first call. Settings can
     /// only take effect then; later instances ignore the arguments.
     /// </summary>
-    internal static void EnsureEnvironment(int threads, bool spin)
+    internal static void EnsureEnvironment(int threads, bool spin = false)
     {
         lock (EnvGate)
         {

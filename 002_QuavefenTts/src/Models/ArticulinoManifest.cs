@@ -60,7 +60,7 @@ public static class ArticulinoManifest
 /// A model pack pinned to a repository revision, with every file pinned by size and SHA-256.
 /// The URL is built from the revision, so the two cannot drift apart.
 /// </summary>
-public sealed record PinnedModel(string Id, string Repository, string Revision, string License, ModelFile[] Files)
+public sealed record PinnedModel(string Id, string Repository, string Revision, string License, params ModelFile[] Files)
 {
     public string BaseUrl => $"https://huggingface.co/{Repository}/resolve/{Revision}/";
 

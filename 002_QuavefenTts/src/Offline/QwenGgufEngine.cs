@@ -140,6 +140,32 @@ public sealed partial class QwenGgufEngine : IOfflineEngine
         public delegate* unmanaged[Cdecl]<IntPtr, float*, int, VoiceRef*, int> ExtractVoiceRef;
         public delegate* unmanaged[Cdecl]<VoiceRef*, void> VoiceRefFree;
 
+        /// <summary>The library is loaded and its exports resolved once per process.</summary>
+        public static Native Load(string directory)
+        {
+            lock (Gate)
+            {
+                if (_loaded is { } loaded) return loaded;
+                var file = OperatingSystem.IsWindows() ? "qwentts.dll" : OperatingSystem.IsMacOS() ? "libqwentts.dylib" : "libqwentts.so";
+                var h = new LibraryHandle { lib = NativeLibrary.Load(Path.Combine(directory, file)) };
+                var n = new Native
+                {
+                    Version = (delegate* unmanaged[Cdecl]<IntPtr>)ResolveExport("qwentts_version", ref h),
+                    LastError = (delegate* unmanaged[Cdecl]<IntPtr>)ResolveExport("qwentts_last_error", ref h),
+                    InitDefaultParams = (delegate* unmanaged[Cdecl]<InitParams*, void>)ResolveExport("qwentts_init_default_params", ref h),
+                    Init = (delegate* unmanaged[Cdecl]<InitParams*, IntPtr>)ResolveExport("qwentts_init", ref h),
+                    Free = (delegate* unmanaged[Cdecl]<IntPtr, void>)ResolveExport("qwentts_free", ref h),
+                    ModelType = (delegate* unmanaged[Cdecl]<IntPtr, IntPtr>)ResolveExport("qwentts_model_type", ref h),
+                    TtsDefaultParams = (delegate* unmanaged[Cdecl]<TtsParams*, void>)ResolveExport("qwentts_tts_default_params", ref h),
+                    Synthesize = (delegate* unmanaged[Cdecl]<IntPtr, TtsParams*, Audio*, int>)ResolveExport("qwentts_synthesize", ref h),
+                    AudioFree = (delegate* unmanaged[Cdecl]<Audio*, void>)ResolveExport("qwentts_audio_free", ref h),
+                    ExtractVoiceRef = (delegate* unmanaged[Cdecl]<IntPtr, float*, int, VoiceRef*, int>)ResolveExport("qwentts_extract_voice_ref", ref h),
+                    VoiceRefFree = (delegate* unmanaged[Cdecl]<VoiceRef*, void>)ResolveExport("qwentts_voice_ref_free", ref h),
+                };
+                return _loaded = n;
+            }
+        }
+
         internal static IntPtr ResolveExport(string name, ref LibraryHandle a) =>
             NativeLibrary.GetExport(a.lib, name);
 

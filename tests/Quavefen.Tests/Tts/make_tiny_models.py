@@ -1,6 +1,7 @@
 #!/usr/bin/env python3
-"""Writes tiny Articulino graphs with the engine's input and output names and shapes (random
-weights, no speech) and a config.json into the folder given as the first argument."""
+"""Writes tiny graphs with the engines' input and output names and shapes (random weights, no
+speech): `make_tiny_models.py DIR` the Articulino graphs and config.json, `make_tiny_models.py
+chatterbox DIR` the four Chatterbox graphs under DIR/onnx."""
 import json, os, sys
 import numpy as np
 import onnx
@@ -8,8 +9,10 @@ from onnx import TensorProto, helper, numpy_helper
 
 LATENT, SPF, LAYERS, HEADS, HEAD_DIM, FEAT, VEC = 96, 960, 1, 1, 4, 512, 768
 rng = np.random.default_rng(7)
-out = sys.argv[1]
-os.makedirs(os.path.join(out, "int8"), exist_ok=True)
+chatterbox = sys.argv[1] == "chatterbox"
+out = sys.argv[-1]
+sub = "onnx" if chatterbox else "int8"
+os.makedirs(os.path.join(out, sub), exist_ok=True)
 
 def const(name, array):
     return numpy_helper.from_array(np.asarray(array, dtype=np.float32), name)
@@ -22,10 +25,68 @@ def save(name, nodes, inputs, outputs, inits):
     model = helper.make_model(graph, opset_imports=[helper.make_opsetid("", 13)])
     model.ir_version = 7
     onnx.checker.check_model(model)
-    onnx.save(model, os.path.join(out, "int8", name + ".onnx"))
+    onnx.save(model, os.path.join(out, sub, name + ".onnx"))
 
 f32, i64 = TensorProto.FLOAT, TensorProto.INT64
 V = helper.make_tensor_value_info
+
+if chatterbox:
+    HIDDEN, VOCAB, LAYERS_LM, HEADS_LM, HD_LM, FRAME = 1024, 8194, 30, 16, 64, 960
+    # speech encoder: reference audio -> features, tokens and the speaker's embedding and features.
+    save("speech_encoder", [
+        # whole frames only: the length is cut down to a multiple of FRAME
+        helper.make_node("Shape", ["audio_values"], ["shape"]),
+        helper.make_node("Gather", ["shape", "one"], ["length"]),
+        helper.make_node("Div", ["length", "frame"], ["frames"]),
+        helper.make_node("Mul", ["frames", "frame"], ["whole"]),
+        helper.make_node("Slice", ["audio_values", "zero_i", "whole", "one"], ["cut"]),
+        helper.make_node("Reshape", ["cut", "by_frame"], ["framed"]),
+        helper.make_node("ReduceMean", ["framed"], ["level"], axes=[2], keepdims=1),
+        helper.make_node("MatMul", ["level", "w_feat"], ["audio_features"]),
+        helper.make_node("Abs", ["level"], ["mag"]),
+        helper.make_node("Mul", ["mag", "thousand"], ["scaled"]),
+        helper.make_node("Squeeze", ["scaled", "last"], ["flat"]),
+        helper.make_node("Cast", ["flat"], ["audio_tokens"], to=i64),
+        helper.make_node("ReduceMean", ["level"], ["mean"], axes=[1], keepdims=0),
+        helper.make_node("MatMul", ["mean", "w_spk"], ["speaker_embeddings"]),
+        helper.make_node("MatMul", ["level", "w_sf"], ["speaker_features"]),
+    ], [V("audio_values", f32, [1, "s"])],
+       [V("audio_features", f32, [1, "f", HIDDEN]), V("audio_tokens", i64, [1, "f"]),
+        V("speaker_embeddings", f32, [1, 192]), V("speaker_features", f32, [1, "f", 80])],
+       [ints("by_frame", [1, -1, FRAME]), ints("last", [2]), const("thousand", 1000.0),
+        ints("one", [1]), ints("frame", [FRAME]), ints("zero_i", [0]),
+        const("w_feat", rng.normal(0, 1, (1, HIDDEN))), const("w_spk", rng.normal(0, 1, (1, 192))), const("w_sf", rng.normal(0, 1, (1, 80)))])
+    # token embedding: ids (and positions, exaggeration) -> embeddings.
+    save("embed_tokens", [
+        helper.make_node("Cast", ["input_ids"], ["idf"], to=f32),
+        helper.make_node("Unsqueeze", ["idf", "axis"], ["col"]),
+        helper.make_node("MatMul", ["col", "w_emb"], ["raw"]),
+        helper.make_node("Sin", ["raw"], ["inputs_embeds"]),
+    ], [V("input_ids", i64, [1, "n"]), V("position_ids", i64, [1, "n"]), V("exaggeration", f32, [1])],
+       [V("inputs_embeds", f32, [1, "n", HIDDEN])], [ints("axis", [-1]), const("w_emb", rng.normal(0, 1, (1, HIDDEN)))])
+    # language model: embeddings -> logits; the cache passes through unchanged.
+    past = [f"past_key_values.{l}.{k}" for l in range(LAYERS_LM) for k in ("key", "value")]
+    present = [f"present.{l}.{k}" for l in range(LAYERS_LM) for k in ("key", "value")]
+    save("language_model_q4",
+         [helper.make_node("MatMul", ["inputs_embeds", "w_a"], ["low"]), helper.make_node("MatMul", ["low", "w_b"], ["raw"]),
+          helper.make_node("Add", ["raw", "special"], ["logits"])]
+         + [helper.make_node("Identity", [p], [q]) for p, q in zip(past, present)],
+         [V("inputs_embeds", f32, [1, "s", HIDDEN]), V("attention_mask", i64, [1, "t"])]
+         + [V(p, f32, [1, HEADS_LM, "p", HD_LM]) for p in past],
+         [V("logits", f32, [1, "s", VOCAB])] + [V(q, f32, [1, HEADS_LM, "p", HD_LM]) for q in present],
+         [const("w_a", rng.normal(0, 0.05, (HIDDEN, 4))), const("w_b", rng.normal(0, 1, (4, VOCAB))),
+          # the special tokens (start, stop, ...) are never picked: every take runs to its token budget
+          const("special", np.concatenate([np.zeros(6561), np.full(VOCAB - 6561, -100.0)]))])
+    # decoder: speech tokens -> 960 samples a token.
+    save("conditional_decoder", [
+        helper.make_node("Cast", ["speech_tokens"], ["tf"], to=f32),
+        helper.make_node("Unsqueeze", ["tf", "axis"], ["col"]),
+        helper.make_node("MatMul", ["col", "w_wave"], ["frames"]),
+        helper.make_node("Sin", ["frames"], ["wave"]),
+        helper.make_node("Reshape", ["wave", "flat"], ["waveform"]),
+    ], [V("speech_tokens", i64, [1, "n"]), V("speaker_embeddings", f32, [1, 192]), V("speaker_features", f32, [1, "f", 80])],
+       [V("waveform", f32, [1, "s"])], [ints("axis", [-1]), ints("flat", [1, -1]), const("w_wave", rng.normal(0, 0.01, (1, FRAME)))])
+    sys.exit(0)
 
 # text: ids -> features and log durations (about 8 units, 2 frames, a token).
 save("text", [
