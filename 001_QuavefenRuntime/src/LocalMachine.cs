@@ -1,6 +1,7 @@
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using Quavefen.Platform.Hardware;
 
 namespace Quavefen.Runtime;
 
@@ -88,4 +89,4 @@ public static class SymposiumBenchmarkPlanner
 /// <summary>
 /// Error carries the failure text for a backend that did not complete.
 /// </summary>
-public sealed record BackendBenchmark(string Backend, double MedianMs, double CpuCores, string Error);
+public sealed record BackendBenchmark(string Backend, double MedianMs, double CpuCores, string? Error = null);

@@ -99,6 +99,7 @@ public sealed class QuavefenHost : IDisposable
         VoicePacks = new VoicePackService(Packs, Settings, Profiles,
             gameId => _session is { } s && s.Profile.Identity.GameId == gameId ? s.Characters : null,
             Trace);
+        VoicePacks.Editor = EditCharacters;
         Audio = new AudioOutput();
         Detector = new GameDetector(id =>
         {
@@ -216,7 +217,7 @@ public sealed class QuavefenHost : IDisposable
                 // Waits up to 20 seconds for every GPU execution provider to report ready. It
                 // stops early if a fault is reported or if no providers exist, so the CPU path
                 // never waits here.
-                while (synth.GpuStatus is { Eps: > 0, Fault: null } st && st.Ready < st.Eps && sw.Elapsed.TotalSeconds < 20)
+                while (synth.GpuStatus is { Total: > 0, Error: null } st && st.Ready < st.Total && sw.Elapsed.TotalSeconds < 20)
                     await Task.Delay(50, ct);
                 // The warm-up line runs before the CPU counter and the stopwatch start, so its
                 // one-off cost is kept out of both the latency and the load figure.

@@ -24,20 +24,21 @@ internal static class ReportSections
     /// </summary>
     public static object System(QuavefenHost host)
     {
-        SystemSnapshot sys = host.System;
+        // The snapshot is taken during start-up; a report saved before then has no hardware section.
+        SystemSnapshot? sys = host.System;
         QuavefenSettings s = host.Settings.Current;
         // The Process object holds a native handle, so it is disposed when the method returns; the
         // memory figures are read from it only once.
         using var self = global::System.Diagnostics.Process.GetCurrentProcess();
         return new
         {
-            windows = new { version = sys.WindowsVersion, build = sys.WindowsBuild, remoteSession = sys.IsRemoteSession, is64Bit = Environment.Is64BitOperatingSystem },
-            cpu = new { name = sys.CpuName, logicalCores = sys.LogicalCores, physicalCores = sys.PhysicalCores },
-            memoryMb = sys.MemoryMb,
-            gpus = sys.Gpus.Select(g => new { index = g.Index, name = g.Name, vendor = g.Vendor, dedicatedMb = g.DedicatedMemoryMb, sharedMb = g.SharedMemoryMb, software = g.IsSoftware, driver = g.DriverVersion }).ToList(),
+            windows = sys is null ? null : new { version = sys.WindowsVersion, build = sys.WindowsBuild, remoteSession = sys.IsRemoteSession, is64Bit = Environment.Is64BitOperatingSystem },
+            cpu = sys is null ? null : new { name = sys.CpuName, logicalCores = sys.LogicalCores, physicalCores = sys.PhysicalCores },
+            memoryMb = sys?.MemoryMb,
+            gpus = sys?.Gpus.Select(g => new { index = g.Index, name = g.Name, vendor = g.Vendor, dedicatedMb = g.DedicatedMemoryMb, sharedMb = g.SharedMemoryMb, software = g.IsSoftware, driver = g.DriverVersion }).ToList(),
             runtime = new
             {
-                dotnetVersion = sys.DotNetVersion,
+                dotnetVersion = sys?.DotNetVersion ?? Environment.Version.ToString(),
                 onnxRuntimeVersion = typeof(Microsoft.ML.OnnxRuntime.InferenceSession).Assembly.GetName().Version?.ToString(),
             },
             app = new
@@ -102,7 +103,7 @@ internal static class ReportSections
             device = synth.Device.ToString(),
             deviceLabel = synth.DeviceLabel,
             processThreads = ArticulinoEngine.ProcessThreads,
-            gpu = gpu.Nominal == 0 ? null : new { active = gpu.Active, nominal = gpu.Nominal, device = gpu.Device },
+            gpu = gpu.Total == 0 ? null : new { active = gpu.Ready, nominal = gpu.Total, device = synth.DeviceLabel, error = gpu.Error },
             fallbackReason = synth.FallbackReason,
             preparedVoices = synth.PreparedVoices,
             knownVoices = synth.Catalog.Voices.Count,
@@ -243,13 +244,13 @@ internal static class ReportSections
     /// </summary>
     public static object Errors(PipelineTrace trace, IEnumerable<(DateTimeOffset At, string Text)> notices, DubbingSession? s, long since = 0)
     {
-        List<TraceEvent> interesting = trace.Snapshot(since).Where(e => e.Stage is TraceStage.Interrupted or TraceStage.Drift).TakeLast(200).ToList();
+        List<TraceEvent> interesting = trace.Snapshot(since).Where(e => e.Stage is TraceStage.Interrupted or TraceStage.Dropped).TakeLast(200).ToList();
         // FirstOrDefault on an empty list gives a default TraceEvent, whose Timestamp is 0; the
         // trace projection is then empty as well, so that value is never used.
         long t0 = interesting.FirstOrDefault().Timestamp;
         return new
         {
-            droppedInterruptions = interesting.Count(e => e.Stage == TraceStage.Drift),
+            droppedInterruptions = interesting.Count(e => e.Stage == TraceStage.Dropped),
             pausedInterruptions = interesting.Count(e => e.Stage == TraceStage.Interrupted),
             trace = interesting.Select(e => new { stage = e.Stage, at = Math.Round(MonoClock.ToMs(e.Timestamp - t0) / 1000.0, 2), source = e.Source, detail = e.Detail }).ToList(),
             notices = notices.TakeLast(100).Select(n => new { at = n.At.ToString("HH:mm:ss"), text = n.Text }).ToList(),

@@ -102,7 +102,7 @@ public sealed partial class VoicePackService : IDisposable
     // ------------------------------------------------------------------ Angebot
 
     /// <summary>Nachschauen und ein Angebot aussprechen — der Leser im Spiel bekommt es später, der Banner sofort.</summary>
-    public async Task<VoicePackOffer?> CheckAsync(GameProfile profile, CancellationToken ct, bool force = false)
+    public async Task<VoicePackOffer?> CheckAsync(GameProfile profile, CancellationToken ct = default, bool force = false)
     {
         var s = _settings.Current;
         // force bypasses the user's opt-out, for a manual check.
@@ -124,11 +124,11 @@ public sealed partial class VoicePackService : IDisposable
     }
 
     /// <summary>Ablehnen — für dieses Paket oder für immer (ADR-0061).</summary>
-    public void Decline(VoicePackOffer offer, bool forever)
+    public void Decline(VoicePackOffer offer, bool permanently)
     {
         // "id@*" declines every version of the pack; otherwise only this exact version is
         // declined.
-        var entry = forever ? offer.Id + "@*" : $"{offer.Id}@{offer.Version}";
+        var entry = permanently ? offer.Id + "@*" : $"{offer.Id}@{offer.Version}";
         // The Contains check keeps repeated declines from adding duplicate entries.
         _settings.Update(s => { if (!s.DeclinedVoicePacks.Contains(entry)) s.DeclinedVoicePacks.Add(entry); });
         lock (_gate) _offers.Remove(offer.Game);
@@ -144,11 +144,27 @@ public sealed partial class VoicePackService : IDisposable
     {
         var live = _liveRegistry(gameId);                                     // läuft das Spiel, ins Register der Engine (ADR-0046)
         var profile = _profiles.Find(gameId);
+        // A running game's registry is changed on its session's own thread, as the character editor does it.
+        if (live is not null && profile is not null && Editor?.Invoke(profile) is { IsLive: true } editor)
+        {
+            editor.ApplyAsync(reg => Cast(reg, manifest)).GetAwaiter().GetResult();
+            return;
+        }
         // The fallback registry wraps profile.Characters, so changes land in the profile that is
         // saved below.
         var reg = live ?? (profile is not null ? new CharacterRegistry(profile.Characters) : null);
         if (reg is null) return;
+        Cast(reg, manifest);
+        // A live registry belongs to the running engine; the profile is saved here only when no
+        // game is running.
+        if (live is null && profile is not null) _profiles.Save(profile);       // lief das Spiel nicht, sichert der Dienst selbst
+    }
 
+    /// <summary>Opens the character editor of a game: the host's, which works on a running session's thread.</summary>
+    public Func<GameProfile, CharacterEditor>? Editor { get; set; }
+
+    static void Cast(CharacterRegistry reg, VoicePackManifest manifest)
+    {
         foreach (var pc in manifest.Cast)
         {
             var ch = reg.FindByName(pc.Name);
@@ -165,9 +181,6 @@ public sealed partial class VoicePackService : IDisposable
             reg.SetVoice(ch.Id, ch.Voice with { VoiceId = pc.Voice, PitchSemitones = pc.PitchSemitones, Speed = user ? ch.Voice.Speed : pc.Speed });
             reg.NotifyChanged(ch);
         }
-        // A live registry belongs to the running engine; the profile is saved here only when no
-        // game is running.
-        if (live is null && profile is not null) _profiles.Save(profile);       // lief das Spiel nicht, sichert der Dienst selbst
     }
 
     static Presentation ParsePresentation(string p) => Enum.TryParse<Presentation>(p, true, out var v) ? v : Presentation.Narration;

@@ -93,7 +93,7 @@ public sealed class MemorySubtitleSource : SubtitleSourceBase
             _scriptDone = true; // loaded once; the database does not change during a run
             ScriptLines = lines.Count;
             Trace.Add(TraceStage.QualityGate, source: Id, value: lines.Count,
-                      note: "dialogue database read");
+                      detail: "dialogue database read");
             ScriptRead?.Invoke(lines, script.ScriptLanguage);
         }
         catch (System.Exception ex) when (ex is not System.OutOfMemoryException)

@@ -390,7 +390,8 @@ public sealed class SourceManager : IDisposable
         // or settings want it.
         var stab = new SubtitleStabilizer(s.Id, s.Kind, options with
         {
-            Rules = options.Rules ?? Rules(),
+            // The presets carry the shared empty rule set: every source gets the game's own rules.
+            Rules = ReferenceEquals(options.Rules, FilterRules.Default) ? Rules() : options.Rules,
             SpeakAllText = options.SpeakAllText || _profile.SpeakAllText || _settings.SpeakAllText,
             Voiced = (sp, t) => Voiced?.Invoke(sp, t) ?? false,
         });

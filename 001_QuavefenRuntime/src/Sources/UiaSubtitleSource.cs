@@ -34,7 +34,7 @@ public sealed class UiaSubtitleSource : SubtitleSourceBase
     public override string DisplayName => "Text über UI Automation";
 
     /// <summary>Probe route B: count the text elements UIA can see under this window.</summary>
-    public static (bool found, int count, double time) Probe(nint hwnd)
+    public static (bool Available, int Elements, double Ms) Probe(nint hwnd)
     {
         // Capped at 40 elements so the probe stays short. The time is discovery plus one read, in
         // ms.

@@ -45,4 +45,32 @@ public static partial class OpusClip
         }
         return ms.ToArray();
     }
+
+    /// <summary>A clip written by <see cref="Encode"/> back to samples at its rate; null when it is not one.</summary>
+    public static (float[] Samples, int SampleRate)? Decode(ReadOnlySpan<byte> clip)
+    {
+        if (clip.Length < 20 || BinaryPrimitives.ReadUInt32LittleEndian(clip) != Magic
+            || BinaryPrimitives.ReadUInt32LittleEndian(clip[12..]) != SkipMagic) return null;
+        var rate = BinaryPrimitives.ReadInt32LittleEndian(clip[4..]);
+        var count = BinaryPrimitives.ReadInt32LittleEndian(clip[8..]);
+        var skip = BinaryPrimitives.ReadInt32LittleEndian(clip[16..]);
+        if (!Supports(rate) || count < 0 || skip < 0) return null;
+        var decoder = OpusCodecFactory.CreateDecoder(rate, 1);
+        var frame = rate * FrameMs / 1000;
+        var all = new float[count + skip + frame];
+        var pcm = new float[frame];
+        int written = 0, at = 20;
+        while (at + 2 <= clip.Length && written < count + skip)
+        {
+            int n = BinaryPrimitives.ReadUInt16LittleEndian(clip[at..]);
+            at += 2;
+            if (at + n > clip.Length) return null;
+            var decoded = decoder.Decode(clip.Slice(at, n), pcm, frame);
+            at += n;
+            pcm.AsSpan(0, Math.Min(decoded, all.Length - written)).CopyTo(all.AsSpan(written));
+            written += decoded;
+        }
+        // The encoder's lookahead comes first: it is dropped, and the clip ends at its sample count.
+        return (all.AsSpan(skip, Math.Min(count, Math.Max(0, written - skip))).ToArray(), rate);
+    }
 }
