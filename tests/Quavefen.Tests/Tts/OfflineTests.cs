@@ -17,8 +17,7 @@ public class OfflineTests
     public void ChatterboxSpeaksAGermanLineOnTinyGraphs()
     {
         using var dir = new TempDir();
-        var script = Path.Combine(AppContext.BaseDirectory, "Tts", "make_tiny_models.py");
-        using (var p = Process.Start("/usr/bin/python3", [script, "chatterbox", dir.Path])) p.WaitForExit();
+        TinyModels.Write(dir.Path, "chatterbox");
         using var engine = new ChatterboxEngine(dir.Path, new CloneReferences(AppPaths.VoicesDirectory), gpu: false);
         var voice = Voices.Voices[0];
 

@@ -18,8 +18,15 @@ public sealed class TinyModels : IDisposable
     public TinyModels()
     {
         Installer = new ModelInstaller(Root);
+        Write(Installer.ModelRoot);
+    }
+
+    /// <summary>Runs make_tiny_models.py: the graphs and config.json into the folder.</summary>
+    public static void Write(string folder, string? kind = null)
+    {
         var script = Path.Combine(AppContext.BaseDirectory, "Tts", "make_tiny_models.py");
-        using var p = Process.Start(new ProcessStartInfo("/usr/bin/python3", [script, Installer.ModelRoot]) { RedirectStandardError = true })!;
+        string[] args = kind is null ? [script, folder] : [script, kind, folder];
+        using var p = Process.Start(new ProcessStartInfo("/usr/bin/python3", args) { RedirectStandardError = true })!;
         var err = p.StandardError.ReadToEnd();
         p.WaitForExit();
         if (p.ExitCode != 0) throw new InvalidOperationException("tiny models: " + err);
