@@ -97,12 +97,14 @@ public sealed class PredubService : IDisposable
             registry.SetVoice(c.Id, c.Voice with { VoiceId = assigner.Choose(c, registry.Snapshot(), gameId).VoiceId });
         if (live is null && registry.Snapshot().Count != before) _profiles.Save(profile);
 
-        var items = new List<PredubItem>();
+        var items = script.Lines.Select(l => Item(profile, catalog, CharacterFor(registry, l.Speaker), l, modelKey)).ToList();
+        // Lines one character speaks as one thought are a unit: each of its items knows the others.
+        var at = new Dictionary<ScriptLine, int>(ReferenceEqualityComparer.Instance);
+        for (var i = 0; i < items.Count; i++) at[items[i].Line] = i;
         foreach (var unit in SpokenUnits.Group(script.Lines))
         {
-            var unitItems = unit.Select(l => Item(profile, catalog, CharacterFor(registry, l.Speaker), l, modelKey)).ToList();
-            if (unitItems.Count > 1) unitItems = unitItems.Select(i => i with { Unit = unitItems }).ToList();
-            items.AddRange(unitItems);
+            var unitItems = unit.Select(l => items[at[l]]).ToList();
+            foreach (var l in unit) items[at[l]] = items[at[l]] with { Unit = unitItems };
         }
         return Summarize(gameId, items, engine, synth.SampleRate);
     }
