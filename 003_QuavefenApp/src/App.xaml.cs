@@ -225,7 +225,7 @@ public partial class App : Application
         var picker = new Windows.WindowPicker(_host) { Owner = _window };
         if (picker.ShowDialog() == true && picker.Selected != null)
         {
-            try { _host.StartSession(picker.Selected, manualSelection: true); }
+            try { _host.StartSession(picker.Selected, userSelected: true); }
             catch (Exception ex) { _vm?.ShowNotice("Die Vertonung konnte nicht gestartet werden: " + Redactor.Text(ex.Message)); }
         }
     }
@@ -282,7 +282,7 @@ public partial class App : Application
             // Starting a new recording while a finished one is still held would overwrite it, so
             // the old one is discarded first.
             if (ext is { IsRunning: false }) _diagnostics.DiscardExtended();
-            _diagnostics.StartExtended(stopListeningOnPrivacy: false);
+            _diagnostics.StartExtended(includeSamples: false);
             _tray?.Notify("Diagnose wird aufgezeichnet",
                 $"Stoppen mit {_host?.Settings.Current.DiagnosticsHotkey} oder über das Symbol im Infobereich.");
         }

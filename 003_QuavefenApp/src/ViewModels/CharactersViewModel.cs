@@ -228,7 +228,7 @@ public sealed partial class CharactersViewModel : ObservableObject
         if (!Dialogs.Confirm(
                 "Charakter zurücksetzen?",
                 $"Quavefen vergisst die gelernten Farben und die Stimme von „{item.Name}“ und wählt bei der nächsten Zeile neu eine Stimme.",
-                actionLabel: "Zurücksetzen")) return;
+                ok: "Zurücksetzen")) return;
         var id = item.Id;
         await _editor.ApplyAsync(r => r.Reset(id));
         LoadItems();
@@ -241,7 +241,7 @@ public sealed partial class CharactersViewModel : ObservableObject
         if (!Dialogs.Confirm(
                 "Charakter entfernen?",
                 $"„{item.Name}“ und seine Zeilen im Cache werden entfernt. Spricht der Charakter wieder, wird er neu angelegt.",
-                actionLabel: "Entfernen", destructive: true)) return;
+                ok: "Entfernen", danger: true)) return;
         var id = item.Id;
         await _editor.ApplyAsync(r => r.Remove(id));
         LoadItems();
@@ -254,7 +254,7 @@ public sealed partial class CharactersViewModel : ObservableObject
         if (!Dialogs.Confirm(
                 "Charaktere zusammenführen?",
                 $"„{item.Name}“ wird Teil von „{target.Name}“ (gleiche Stimme, der Name bleibt als Alias erhalten).",
-                actionLabel: "Zusammenführen")) return;
+                ok: "Zusammenführen")) return;
         var source = item.Id; var targetId = target.Id;
         await _editor.ApplyAsync(r => r.Merge(source, targetId));
         LoadItems();

@@ -371,7 +371,7 @@ public sealed partial class GamesViewModel : ObservableObject
         PackOfferText = "Sucht…";
         // Check and install run on the thread pool so the UI thread stays responsive; Selected is
         // read inside the lambda, after the command started.
-        var offer = await Task.Run(() => VoicePacks.CheckAsync(Selected.Profile, CancellationToken.None, triggered: true));
+        var offer = await Task.Run(() => VoicePacks.CheckAsync(Selected.Profile, CancellationToken.None, force: true));
         RefreshPacks();
         // Applied after RefreshPacks so this message replaces the text it chose.
         if (offer == null) PackOfferText = "Für dieses Spiel gibt es gerade kein (neues) Sprachpaket.";

@@ -318,7 +318,7 @@ public sealed partial class HomeViewModel : ObservableObject
             var gpu = synth.GpuStatus;
             // The preparation hint shows only while some but not all GPU parts are ready, e.g.
             // "3/5".
-            var gpuHint = gpu.total > 0 && gpu.ready < gpu.total ? $" · wird vorbereitet {gpu.ready}/{gpu.total}" : "";
+            var gpuHint = gpu.Total > 0 && gpu.Ready < gpu.Total ? $" · wird vorbereitet {gpu.Ready}/{gpu.Total}" : "";
             EngineDetail = synth.DeviceLabel + gpuHint + (synth.FallbackReason is { } fb ? " · " + fb : "");
         }
         else { EngineName = "-"; EngineDetail = host.State == HostState.NeedsSetup ? "nicht eingerichtet" : "startet"; }

@@ -303,9 +303,9 @@ public sealed partial class SettingsViewModel : ObservableObject
         try
         {
             // Jede installierte Ausführung einzeln prüfen.
-            var bad = await _main.Host.Models.VerifyAsync(Tts.Models.ModelSet.Cpu);
+            var bad = await _main.Host.Models.VerifyAsync(Tts.Models.ModelSet.Cpu, CancellationToken.None);
             if (_main.Host.Models.IsInstalled(Tts.Models.ModelSet.Gpu))
-                bad.AddRange(await _main.Host.Models.VerifyAsync(Tts.Models.ModelSet.Gpu));
+                bad.AddRange(await _main.Host.Models.VerifyAsync(Tts.Models.ModelSet.Gpu, CancellationToken.None));
             ModelStatus = bad.Count == 0
                 ? "Alle Modelldateien sind vollständig und stimmen mit ihren Prüfsummen überein."
                 : $"{bad.Count} {(bad.Count == 1 ? "Datei ist beschädigt oder fehlt" : "Dateien sind beschädigt oder fehlen")}: "
@@ -323,7 +323,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         try
         {
             var chosen = await _main.Host.BenchmarkBackendsAsync(
-                new Progress<string>(p => BenchmarkStatus = p));
+                new Progress<string>(p => BenchmarkStatus = p), CancellationToken.None);
             BenchmarkStatus = string.Join(" · ", _main.Host.LastBenchmarks.Select(b => b.Error is null
                 ? $"{b.Backend.ToUpperInvariant()} {b.MedianMs:N0} ms pro Zeile"
                 : $"{b.Backend.ToUpperInvariant()} nicht verfügbar ({b.Error})"))

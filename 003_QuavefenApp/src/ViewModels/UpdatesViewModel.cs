@@ -4,8 +4,6 @@ using System.Linq;
 using Quavefen.App.Infrastructure;
 using Quavefen.Core.Diagnostics;
 using Quavefen.Core.Settings;
-using Quavefen.Core.VoicePacks;
-using Quavefen.Core.VoicePacks.Transfer;
 using Quavefen.Runtime.Diagnostics;
 
 namespace Quavefen.App.ViewModels;
