@@ -15,9 +15,7 @@ public sealed class DxgiDuplicationCapture : ICaptureBackend
     private ID3D11Device? _device;
     private ID3D11DeviceContext? _context;
     private IDXGIOutputDuplication? _dup;
-    private ID3D11Texture2D? _latest;
-    private ID3D11Texture2D? _staging;
-    private int _latestW, _latestH;
+    private readonly ClientCrop _crop = new();
     private nint _hwnd;
     private RECT _outputRect;
     private long _latestTime;
@@ -27,7 +25,7 @@ public sealed class DxgiDuplicationCapture : ICaptureBackend
     public string Name => "DXGI Desktop Duplication";
     public long LatestFrameTime => Interlocked.Read(ref _latestTime);
     public long FramesArrived => Interlocked.Read(ref _frames);
-    public (int Width, int Height) ClientSize { get; private set; }
+    public (int Width, int Height) ClientSize => _crop.ClientSize;
 
     public void Start(nint hwnd)
     {
@@ -87,38 +85,10 @@ public sealed class DxgiDuplicationCapture : ICaptureBackend
         {
             // A zero present time with an existing crop means only the cursor moved, so the cached
             // pixels are kept as they are.
-            if (info.LastPresentTime == 0 && _latest is not null) return; // pointer-only update
+            if (info.LastPresentTime == 0 && _crop.HasFrame) return; // pointer-only update
             using var tex = res!.QueryInterface<ID3D11Texture2D>();
             using var scope = Dpi.PhysicalPixels();
-            GetClientRect(_hwnd, out var client);
-            var origin = new POINT(); ClientToScreen(_hwnd, ref origin);
-            // Client origin relative to the output; e.g. output left 1920, client origin 2020
-            // gives ox = 100.
-            int ox = origin.X - _outputRect.Left, oy = origin.Y - _outputRect.Top;
-            // Width is cut at the output's right edge so the copy box never leaves the duplicated
-            // surface.
-            int cw = Math.Min(client.Width, _outputRect.Width - ox);
-            int ch = Math.Min(client.Height, _outputRect.Height - oy);
-            // Skipped when the client area starts left of or above this output or lies wholly
-            // outside it; the previous crop is kept.
-            if (ox < 0 || oy < 0 || cw <= 0 || ch <= 0) return;
-            ClientSize = (client.Width, client.Height);
-
-            // The cached texture is rebuilt only when the visible client size changes, so steady
-            // frames reuse it.
-            if (_latest is null || _latestW != cw || _latestH != ch)
-            {
-                _latest?.Dispose();
-                _latest = _device.CreateTexture2D(new Texture2DDescription
-                {
-                    Width = (uint)cw, Height = (uint)ch, MipLevels = 1, ArraySize = 1,
-                    Format = Vortice.DXGI.Format.B8G8R8A8_UNorm, SampleDescription = new(1, 0),
-                    Usage = ResourceUsage.Default, BindFlags = BindFlags.None
-                });
-                _latestW = cw; _latestH = ch;
-            }
-            _context.CopySubresourceRegion(_latest!, 0, 0, 0, 0, tex, 0,
-                new Vortice.Mathematics.Box { Left = ox, Top = oy, Right = ox + cw, Bottom = oy + ch, Front = 0, Back = 1 });
+            if (!_crop.Store(_device, _context, tex, _hwnd, _outputRect.Left, _outputRect.Top, _outputRect.Width, _outputRect.Height)) return;
             var pt = info.LastPresentTime;
             // Falls back to the local clock when the frame carries no present time.
             Interlocked.Exchange(ref _latestTime, pt > 0 ? pt : MonoClock.Now);
@@ -137,31 +107,9 @@ public sealed class DxgiDuplicationCapture : ICaptureBackend
             try { Pump(); }
             catch (SharpGen.Runtime.SharpGenException) { return CaptureStatus.DuplicationLost; }
 
-            if (_latest is null || _device is null || _context is null) return CaptureStatus.NoNewFrame;
-            // An empty region means the whole cached client crop.
-            var cr = region.IsEmpty ? new CaptureRect(0, 0, _latestW, _latestH) : region;
-            var r = cr.Clamp(_latestW, _latestH);
-            if (r.IsEmpty) return CaptureStatus.Failed;
-
-            // staging sized to the request
-            if (_staging is null || _staging.Description.Width < r.Width || _staging.Description.Height < r.Height)
-            {
-                _staging?.Dispose();
-                _staging = _device.CreateTexture2D(new Texture2DDescription
-                {
-                    Width = (uint)Math.Max(r.Width, 64), Height = (uint)Math.Max(r.Height, 64), MipLevels = 1, ArraySize = 1,
-                    Format = Vortice.DXGI.Format.B8G8R8A8_UNorm, SampleDescription = new(1, 0),
-                    Usage = ResourceUsage.Staging, CPUAccessFlags = CpuAccessFlags.Read
-                });
-            }
-            _context.CopySubresourceRegion(_staging!, 0, 0, 0, 0, _latest!, 0,
-                new Vortice.Mathematics.Box { Left = r.X, Top = r.Y, Right = r.X + r.Width, Bottom = r.Y + r.Height, Front = 0, Back = 1 });
-            var map = _context.Map(_staging!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
-            // RowPitch can exceed Width*4, so it is passed through rather than assumed.
-            try { image = ImageOps.FromMapped(map.DataPointer, (int)map.RowPitch, r.Width, r.Height, scale, LatestFrameTime, r, ClientSize.Width, ClientSize.Height); }
-            finally { _context.Unmap(_staging!, 0); }
+            if (_device is null || _context is null) return CaptureStatus.NoNewFrame;
+            return _crop.Read(_device, _context, region, scale, LatestFrameTime, out image);
         }
-        return CaptureStatus.Ok;
     }
 
     public void Dispose()
@@ -169,8 +117,8 @@ public sealed class DxgiDuplicationCapture : ICaptureBackend
         lock (_gate)
         {
             // Children are released before the device that owns them.
-            _dup?.Dispose(); _latest?.Dispose(); _staging?.Dispose(); _context?.Dispose(); _device?.Dispose();
-            _dup = null; _latest = _staging = null; _context = null; _device = null;
+            _dup?.Dispose(); _crop.Dispose(); _context?.Dispose(); _device?.Dispose();
+            _dup = null; _context = null; _device = null;
         }
     }
 }

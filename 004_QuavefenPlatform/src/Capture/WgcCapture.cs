@@ -30,14 +30,13 @@ public sealed class WgcCapture : ICaptureBackend
     private Direct3D11CaptureFramePool? _pool;
     private GraphicsCaptureSession? _session;
     private Windows.Graphics.SizeInt32 _poolSize;
-    private ID3D11Texture2D? _latest, _staging;
-    private int _latestW, _latestH;
+    private readonly ClientCrop _crop = new();
     private long _latestTime, _frames;
 
     public string Name => "Windows Graphics Capture";
     public long LatestFrameTime => Interlocked.Read(ref _latestTime);
     public long FramesArrived => Interlocked.Read(ref _frames);
-    public (int Width, int Height) ClientSize { get; private set; }
+    public (int Width, int Height) ClientSize => _crop.ClientSize;
 
     public void Start(nint hwnd)
     {
@@ -91,25 +90,7 @@ public sealed class WgcCapture : ICaptureBackend
             using var scope = Dpi.PhysicalPixels();
             // The frame covers the window's visible bounds; the client area sits inside them.
             if (DwmGetWindowAttribute(_hwnd, DWMWA_EXTENDED_FRAME_BOUNDS, out RECT bounds, Marshal.SizeOf<RECT>()) != 0) return;
-            GetClientRect(_hwnd, out var client);
-            var origin = new POINT(); ClientToScreen(_hwnd, ref origin);
-            int ox = origin.X - bounds.Left, oy = origin.Y - bounds.Top;
-            int cw = Math.Min(client.Width, frame.ContentSize.Width - ox), ch = Math.Min(client.Height, frame.ContentSize.Height - oy);
-            if (ox < 0 || oy < 0 || cw <= 0 || ch <= 0) return;
-            ClientSize = (client.Width, client.Height);
-            if (_latest is null || _latestW != cw || _latestH != ch)
-            {
-                _latest?.Dispose();
-                _latest = _device.CreateTexture2D(new Texture2DDescription
-                {
-                    Width = (uint)cw, Height = (uint)ch, MipLevels = 1, ArraySize = 1,
-                    Format = Vortice.DXGI.Format.B8G8R8A8_UNorm, SampleDescription = new(1, 0),
-                    Usage = ResourceUsage.Default, BindFlags = BindFlags.None,
-                });
-                _latestW = cw; _latestH = ch;
-            }
-            _context.CopySubresourceRegion(_latest, 0, 0, 0, 0, tex, 0,
-                new Vortice.Mathematics.Box { Left = ox, Top = oy, Right = ox + cw, Bottom = oy + ch, Front = 0, Back = 1 });
+            if (!_crop.Store(_device, _context, tex, _hwnd, bounds.Left, bounds.Top, frame.ContentSize.Width, frame.ContentSize.Height)) return;
             Interlocked.Exchange(ref _latestTime, MonoClock.Now);
             Interlocked.Increment(ref _frames);
         }
@@ -122,26 +103,9 @@ public sealed class WgcCapture : ICaptureBackend
         if (IsIconic(_hwnd)) return CaptureStatus.WindowMinimized;
         lock (_gate)
         {
-            if (_latest is null || _device is null || _context is null) return CaptureStatus.NoNewFrame;
-            var r = (region.IsEmpty ? new CaptureRect(0, 0, _latestW, _latestH) : region).Clamp(_latestW, _latestH);
-            if (r.IsEmpty) return CaptureStatus.Failed;
-            if (_staging is null || _staging.Description.Width < r.Width || _staging.Description.Height < r.Height)
-            {
-                _staging?.Dispose();
-                _staging = _device.CreateTexture2D(new Texture2DDescription
-                {
-                    Width = (uint)Math.Max(r.Width, 64), Height = (uint)Math.Max(r.Height, 64), MipLevels = 1, ArraySize = 1,
-                    Format = Vortice.DXGI.Format.B8G8R8A8_UNorm, SampleDescription = new(1, 0),
-                    Usage = ResourceUsage.Staging, CPUAccessFlags = CpuAccessFlags.Read,
-                });
-            }
-            _context.CopySubresourceRegion(_staging, 0, 0, 0, 0, _latest, 0,
-                new Vortice.Mathematics.Box { Left = r.X, Top = r.Y, Right = r.X + r.Width, Bottom = r.Y + r.Height, Front = 0, Back = 1 });
-            var map = _context.Map(_staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
-            try { image = ImageOps.FromMapped(map.DataPointer, (int)map.RowPitch, r.Width, r.Height, scale, LatestFrameTime, r, ClientSize.Width, ClientSize.Height); }
-            finally { _context.Unmap(_staging, 0); }
+            if (_device is null || _context is null) return CaptureStatus.NoNewFrame;
+            return _crop.Read(_device, _context, region, scale, LatestFrameTime, out image);
         }
-        return CaptureStatus.Ok;
     }
 
     public void Dispose()
@@ -149,9 +113,9 @@ public sealed class WgcCapture : ICaptureBackend
         lock (_gate)
         {
             _session?.Dispose(); _pool?.Dispose();
-            _latest?.Dispose(); _staging?.Dispose(); _context?.Dispose(); _device?.Dispose();
+            _crop.Dispose(); _context?.Dispose(); _device?.Dispose();
             _session = null; _pool = null; _item = null; _winrtDevice = null;
-            _latest = _staging = null; _context = null; _device = null;
+            _context = null; _device = null;
         }
     }
 
