@@ -69,9 +69,7 @@ public sealed class PredubService : IDisposable
 
     /// <summary>The language of a line: the game's, else the settings', else guessed from the text.</summary>
     public static string LanguageFor(GameProfile profile, QuavefenSettings settings, string text) =>
-        profile.Language is "de" or "en" ? profile.Language
-        : settings.DefaultLanguage is "de" or "en" ? settings.DefaultLanguage
-        : LanguageGuesser.Guess(text, "de");
+        SpeechText.ResolveLanguage(text, profile.Language is "de" or "en" ? profile.Language : settings.DefaultLanguage);
 
     // ------------------------------------------------------------------ planning
 
@@ -130,14 +128,15 @@ public sealed class PredubService : IDisposable
         var text = SpeechText.StripStageDirections(line.Text);
         var delivery = _settings.Current.ExpressiveDelivery ? DeliveryAnalyzer.Analyze(line.Text) : Delivery.Neutral;
         var voice = catalog.Get(character.Voice.VoiceId) ?? catalog.Voices[0];
-        return new PredubItem(line, character, voice, text, LanguageFor(profile, _settings.Current, line.Text), delivery,
-            Math.Round(character.Voice.Speed * delivery.Tempo, 2), KeyOf(profile, character, text, line.Text, modelKey));
+        var language = LanguageFor(profile, _settings.Current, line.Text);
+        return new PredubItem(line, character, voice, text, language, delivery,
+            Math.Round(character.Voice.Speed * delivery.Tempo, 2), KeyOf(profile, character, text, language, modelKey));
     }
 
-    private AudioCacheKey KeyOf(GameProfile profile, Character character, string text, string original, string modelKey) => new()
+    private static AudioCacheKey KeyOf(GameProfile profile, Character character, string text, string language, string modelKey) => new()
     {
         GameId = profile.Identity.GameId, CharacterId = character.Id, Text = text,
-        Language = LanguageFor(profile, _settings.Current, original), VoiceFingerprint = character.Voice.CacheFingerprint,
+        Language = language, VoiceFingerprint = character.Voice.CacheFingerprint,
         ModelKey = modelKey, Delivery = "predub",
     };
 
@@ -156,8 +155,9 @@ public sealed class PredubService : IDisposable
     public CachedAudio? Find(GameProfile profile, CharacterRegistry characters, Character character, ScriptLine line)
     {
         var text = SpeechText.StripStageDirections(line.Text);
+        var language = LanguageFor(profile, _settings.Current, line.Text);
         foreach (var modelKey in Engines.ModelKeys())
-            if (Library.TryGet(KeyOf(profile, character, text, line.Text, modelKey)) is { } clip) return clip;
+            if (Library.TryGet(KeyOf(profile, character, text, language, modelKey)) is { } clip) return clip;
         return null;
     }
 
