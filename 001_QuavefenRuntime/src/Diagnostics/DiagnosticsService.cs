@@ -39,11 +39,7 @@ public sealed class DiagnosticsService : IDisposable
         var running = _host.Session is not null;            // not "did it ever run" — report the state as it is
 
         w.Recording["gameSessionActive"] = running;
-        w.AddJson("system.json", "quavefen.system/1", ReportSections.System(_host));
-        w.AddJson("game.json", "quavefen.game/1", ReportSections.Game(session) ?? (object)new { status = "no game was dubbed since Quavefen started" });
-        w.AddJson("detection-sources.json", "quavefen.detection-sources/1", ReportSections.Sources(session) ?? (object)new { status = "no game was dubbed since Quavefen started" });
-        w.AddJson("performance.json", "quavefen.performance/1", new { latency = ReportSections.Performance(_host.Metrics), engine = ReportSections.Engine(_host) });
-        w.AddJson("errors.json", "quavefen.errors/1", ReportSections.Errors(_host.Trace, _host.Notices, session, 0));
+        ReportSections.AddState(w, _host, session, 0, "no game was dubbed since Quavefen started");
         w.Limits.Add("Basic report: a snapshot of the current state. It contains no dialogue text, no screenshots and nothing read from the game's memory.");
         w.Limits.Add("Latency statistics cover the current dubbing session only (rolling window of the last 512 lines per measuring point).");
         if (session is null) w.Limits.Add("No game was dubbed since Quavefen started: game and source sections are empty.");

@@ -166,16 +166,12 @@ public sealed class ExtendedRecording : IDisposable
         w.Recording["stopReason"] = StopReason?.ToString();
         w.Recording["includesTexts"] = _includeTexts;
         w.Recording["includesSamples"] = _includeSamples;
-        w.AddJson("system.json", "quavefen.system/1", ReportSections.System(_host));
-        w.AddJson("game.json", "quavefen.game/1", ReportSections.Game(session) ?? (object)new { status = "no game was dubbed during the recording" });
-        w.AddJson("detection-sources.json", "quavefen.detection-sources/1", ReportSections.Sources(session) ?? (object)new { status = "no game was dubbed during the recording" });
+        ReportSections.AddState(w, _host, session, _traceStart, "no game was dubbed during the recording");
         if (session is not null)
         {
             try { w.AddJson("game-process.json", "quavefen.game-process/1", ProcessInspector.Fingerprint(session.Window, session.Profile.Identity.AntiCheat is null)); }
             catch (Exception e) when (e is not OutOfMemoryException) { w.Limits.Add("The game's process could not be described: " + e.GetType().Name); }
         }
-        w.AddJson("performance.json", "quavefen.performance/1", new { latency = ReportSections.Performance(_host.Metrics), engine = ReportSections.Engine(_host) });
-        w.AddJson("errors.json", "quavefen.errors/1", ReportSections.Errors(_host.Trace, _host.Notices, session, _traceStart));
         lock (_gate)
         {
             w.AddJsonLines("events.jsonl", "quavefen.events/1", _events);

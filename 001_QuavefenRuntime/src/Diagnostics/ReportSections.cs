@@ -19,6 +19,19 @@ namespace Quavefen.Runtime.Diagnostics;
 internal static class ReportSections
 {
     /// <summary>
+    /// Adds the state every report carries: system, game, sources, performance and the errors since
+    /// trace entry traceStart. noGame is the status of the game sections when no game was dubbed.
+    /// </summary>
+    public static void AddState(ReportWriter w, QuavefenHost host, DubbingSession? session, long traceStart, string noGame)
+    {
+        w.AddJson("system.json", "quavefen.system/1", System(host));
+        w.AddJson("game.json", "quavefen.game/1", Game(session) ?? (object)new { status = noGame });
+        w.AddJson("detection-sources.json", "quavefen.detection-sources/1", Sources(session) ?? (object)new { status = noGame });
+        w.AddJson("performance.json", "quavefen.performance/1", new { latency = Performance(host.Metrics), engine = Engine(host) });
+        w.AddJson("errors.json", "quavefen.errors/1", Errors(host.Trace, host.Notices, session, traceStart));
+    }
+
+    /// <summary>
     /// Builds the system section: OS, CPU, GPUs, runtime versions, process memory, the current
     /// settings, engine, audio handoff and cache state.
     /// </summary>
