@@ -14,8 +14,10 @@ namespace Quavefen.Runtime;
 public sealed class VoicePackLookup(string root)
 {
     private sealed record Entry(VoicePackManifest Pack, PackLine Line, string Dir);
+    /// <summary>A game's pack lines by key, and the names of its packs' cast.</summary>
+    private sealed record GameIndex(Dictionary<string, Entry> Lines, IReadOnlyList<string> Cast);
 
-    private readonly ConcurrentDictionary<string, Dictionary<string, Entry>> _index = new();
+    private readonly ConcurrentDictionary<string, GameIndex> _index = new();
 
     public string Root { get; } = root;
 
@@ -38,22 +40,22 @@ public sealed class VoicePackLookup(string root)
     /// <summary>Forgets the game's index: the next lookup reads the packs from disk again.</summary>
     public void Invalidate(string game) => _index.TryRemove(game, out _);
 
-    private Dictionary<string, Entry> Index(string game) => _index.GetOrAdd(game, g =>
+    private GameIndex Index(string game) => _index.GetOrAdd(game, g =>
     {
         var index = new Dictionary<string, Entry>(StringComparer.Ordinal);
         // The newest version of a pack comes first and keeps its keys.
         foreach (var pack in Installed(g))
             foreach (var line in pack.Lines)
                 index.TryAdd(line.Key, new Entry(pack, line, PackDir(g, pack.Id)));
-        return index;
+        return new GameIndex(index, index.Values.Select(e => e.Pack).Distinct().SelectMany(p => p.Cast).Select(c => c.Name).Distinct().ToList());
     });
 
     private Entry? Lookup(string game, string? speaker, string text)
     {
-        var index = Index(game);
+        var (index, cast) = Index(game);
         if (index.Count == 0) return null;
         if (index.TryGetValue(VoicePackKeys.For(game, speaker ?? "", text), out var hit)) return hit;
-        foreach (var name in index.Values.SelectMany(e => e.Pack.Cast).Select(c => c.Name).Distinct())
+        foreach (var name in cast)
             if (index.TryGetValue(VoicePackKeys.For(game, name, text), out hit)) return hit;
         return null;
     }
@@ -67,7 +69,7 @@ public sealed class VoicePackLookup(string root)
 
     /// <summary>A line by its pack key, such as the Next of another.</summary>
     public PackHit? FindKey(string game, string key, string? speaker) =>
-        Hit(Index(game).GetValueOrDefault(key), speaker);
+        Hit(Index(game).Lines.GetValueOrDefault(key), speaker);
 
     /// <summary>The pack clip for a cache key: the character's name and the text make the pack key.</summary>
     public CachedAudio? TryGet(AudioCacheKey key) =>
