@@ -73,16 +73,14 @@ public sealed class SpeakerResolver(CharacterRegistry registry)
         var lab = Lab.FromColor(color);
         var known = registry.Snapshot().FirstOrDefault(c => c.Origin == CharacterOrigin.Color
             && c.Colors.Any(cluster => cluster.Center.FadeDeltaE(lab) <= 12));
-        registry.RecordColor(color, known);
-        if (known is not null) return new SpeakerDecision(known, NewColor, false);
-        var count = registry.Snapshot().Count(c => c.Origin == CharacterOrigin.Color) + 1;
-        var created = registry.Add(new Character
+        var character = known ?? registry.Add(new Character
         {
-            Name = $"Sprecher {count} ({color.Hex})", Origin = CharacterOrigin.Color, Role = CharacterRole.Dialogue,
-            Colors = [ColorCluster.From(lab)],
+            Name = $"Sprecher {registry.Snapshot().Count(c => c.Origin == CharacterOrigin.Color) + 1} ({color.Hex})",
+            Origin = CharacterOrigin.Color, Role = CharacterRole.Dialogue, Colors = [ColorCluster.From(lab)],
         });
-        registry.RecordColor(color, created);
-        return new SpeakerDecision(created, NewColor, true);
+        // The line's colour is counted once, for the character that speaks it.
+        registry.RecordColor(color, character);
+        return new SpeakerDecision(character, NewColor, known is null);
     }
 
     private static string? Clean(string? name) => string.IsNullOrWhiteSpace(name) ? null : name.Trim().TrimEnd(':');
