@@ -19,7 +19,6 @@ public sealed class WgcCapture : ICaptureBackend
 {
     private static readonly Guid GraphicsCaptureItemIid = new("79C3F95B-31F7-4EC2-A464-632EF5D30760");
     private const DirectXPixelFormat Format = DirectXPixelFormat.B8G8R8A8UIntNormalized;
-    private const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;
 
     private readonly object _gate = new();
     private nint _hwnd;
@@ -89,7 +88,7 @@ public sealed class WgcCapture : ICaptureBackend
 
             using var scope = Dpi.PhysicalPixels();
             // The frame covers the window's visible bounds; the client area sits inside them.
-            if (DwmGetWindowAttribute(_hwnd, DWMWA_EXTENDED_FRAME_BOUNDS, out RECT bounds, Marshal.SizeOf<RECT>()) != 0) return;
+            if (DwmGetWindowAttributeRect(_hwnd, DWMWA_EXTENDED_FRAME_BOUNDS, out RECT bounds, Marshal.SizeOf<RECT>()) != 0) return;
             if (!_crop.Store(_device, _context, tex, _hwnd, bounds.Left, bounds.Top, frame.ContentSize.Width, frame.ContentSize.Height)) return;
             Interlocked.Exchange(ref _latestTime, MonoClock.Now);
             Interlocked.Increment(ref _frames);
@@ -133,5 +132,4 @@ public sealed class WgcCapture : ICaptureBackend
     }
 
     [DllImport("d3d11.dll")] private static extern int CreateDirect3D11DeviceFromDXGIDevice(nint dxgiDevice, out nint graphicsDevice);
-    [DllImport("dwmapi.dll")] private static extern int DwmGetWindowAttribute(nint hwnd, int attribute, out RECT value, int size);
 }
