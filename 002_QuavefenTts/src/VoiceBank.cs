@@ -48,12 +48,7 @@ public sealed class VoiceBank
             var rate = engine.Config.SampleRate;
             var (samples, fileRate) = WavIo.ReadMono(Path.Combine(_voicesDir, voice.Reference));
             var wav = fileRate == rate ? samples : Dsp.Resample(samples, fileRate, rate);
-            if (Math.Abs(pitch) > 0.01)
-            {
-                // Resampling by the pitch ratio moves the pitch; the time stretch restores the length.
-                var ratio = Math.Pow(2.0, pitch / 12.0);
-                wav = StylePrompt.TimeStretch(Dsp.Resample(wav, rate * ratio, rate), rate, 1.0 / ratio);
-            }
+            if (Math.Abs(pitch) > 0.01) wav = StylePrompt.Bend(wav, rate, pitch);
             vc = engine.ComputeVoice(StylePrompt.Apply(wav, rate, style), key);
             Directory.CreateDirectory(_cacheDir);
             vc.Save(file);

@@ -21,6 +21,19 @@ public static class StylePrompt
         _ => new(1.00, 0.0, 0.0, 0.0),
     };
 
+    /// <summary>Moves the pitch by semitones at the given tempo; at tempo 1 the length stays.</summary>
+    public static float[] Bend(float[] wav, int rate, double semitones, double tempo = 1.0)
+    {
+        // ratio = 2^(semitones/12)
+        double ratio = Math.Pow(2.0, semitones / 12.0);
+        // Resampling by the pitch ratio raises pitch but also changes length; for +1.2
+        // semitones the ratio is about 1.072.
+        var a = Dsp.Resample(wav, rate * ratio, rate, 24);
+        // Dividing tempo by the ratio restores the length: with ratio 1.072, speed is about
+        // 0.933, which stretches the audio back out.
+        return TimeStretch(a, rate, tempo / ratio);
+    }
+
     /// Bends the pitch and keeps the length (a resample undone by WSOLA), then shapes the voice.
     /// A no-op for normal speech.
     public static float[] Apply(float[] wav, int rate, SpeechStyle style)
@@ -32,14 +45,7 @@ public static class StylePrompt
         var a = wav;
         if (Math.Abs(shape.Semitones) > 0.01)
         {
-            // ratio = 2^(semitones/12)
-            double ratio = Math.Pow(2.0, shape.Semitones / 12.0);
-            // Resampling by the pitch ratio raises pitch but also changes length; for +1.2
-            // semitones the ratio is about 1.072.
-            a = Dsp.Resample(a, rate * ratio, rate, 24);
-            // Dividing tempo by the ratio restores the length: with ratio 1.072, speed is about
-            // 0.933, which stretches the audio back out.
-            a = TimeStretch(a, rate, shape.Tempo / ratio);
+            a = Bend(a, rate, shape.Semitones, shape.Tempo);
         }
         else if (Math.Abs(shape.Tempo - 1.0) > 0.01)
         {
