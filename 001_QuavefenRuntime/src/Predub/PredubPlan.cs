@@ -11,7 +11,7 @@ public sealed record PredubPlan(
     string Engine = "articulino")
 {
     /// <summary>
-    /// Counts all items, finished or not; Done is tracked separately.
+    /// Counts each clip key once, finished or not: a repeated line is one clip. Done is tracked separately.
     /// </summary>
-    public int Total => Items.Count;
+    public int Total => Items.DistinctBy(i => i.Key.Hash).Count();
 }

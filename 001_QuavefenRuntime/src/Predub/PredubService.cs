@@ -130,7 +130,7 @@ public sealed class PredubService : IDisposable
         var voice = catalog.Get(character.Voice.VoiceId) ?? catalog.Voices[0];
         var language = LanguageFor(profile, _settings.Current, line.Text);
         return new PredubItem(line, character, voice, text, language, delivery,
-            Math.Round(character.Voice.Speed * delivery.Tempo, 2), KeyOf(profile, character, text, language, modelKey));
+            Math.Round(delivery.Tempo, 2), KeyOf(profile, character, text, language, modelKey));
     }
 
     private static AudioCacheKey KeyOf(GameProfile profile, Character character, string text, string language, string modelKey) => new()
@@ -142,22 +142,26 @@ public sealed class PredubService : IDisposable
 
     private PredubPlan Summarize(string gameId, List<PredubItem> items, string engine, int rate)
     {
-        var existing = Library.Existing(items.Select(i => i.Key.Hash).ToList());
-        var left = items.Where(i => !existing.Contains(i.Key.Hash)).ToList();
+        var keys = items.DistinctBy(i => i.Key.Hash).ToList();
+        var existing = Library.Existing(keys.Select(i => i.Key.Hash).ToList());
+        var left = keys.Where(i => !existing.Contains(i.Key.Hash)).ToList();
         var letters = left.Sum(i => (long)TextNorm.CountLetters(i.Text));
         var seconds = letters / LettersPerSecond;
         TimeSpan? estimate = Engines.Best(engine) is { Error: null, Rtf: > 0 } bench ? TimeSpan.FromSeconds(seconds * bench.Rtf) : null;
-        return new PredubPlan(gameId, items, items.Count - left.Count, letters, estimate, (long)(seconds * rate * 2),
+        return new PredubPlan(gameId, items, keys.Count - left.Count, letters, estimate, (long)(seconds * rate * 2),
             items.Select(i => i.Line.Speaker ?? "").Distinct(StringComparer.OrdinalIgnoreCase).Count(), engine);
     }
 
-    /// <summary>The pre-dubbed clip of a script line for this character, made by any of the engines.</summary>
+    /// <summary>The pre-dubbed clip of a script line, made by any of the engines: under the script speaker's character, else this one.</summary>
     public CachedAudio? Find(GameProfile profile, CharacterRegistry characters, Character character, ScriptLine line)
     {
         var text = SpeechText.StripStageDirections(line.Text);
         var language = LanguageFor(profile, _settings.Current, line.Text);
-        foreach (var modelKey in Engines.ModelKeys())
-            if (Library.TryGet(KeyOf(profile, character, text, language, modelKey)) is { } clip) return clip;
+        var speaker = string.IsNullOrWhiteSpace(line.Speaker) || NameLexicon.IsNarrator(line.Speaker) ? characters.GetDefault()
+            : characters.FindByName(SpeakerLabelParser.NormalizeName(line.Speaker.Trim()), tolerant: false);
+        foreach (var who in new[] { speaker, character }.OfType<Character>().Distinct())
+            foreach (var modelKey in Engines.ModelKeys())
+                if (Library.TryGet(KeyOf(profile, who, text, language, modelKey)) is { } clip) return clip;
         return null;
     }
 
@@ -270,8 +274,13 @@ public sealed class PredubService : IDisposable
             });
             using var cancel = ct.Register(job.Cancel);
             var all = new List<float>();
-            while (job.Chunks.WaitToReadAsync().AsTask().GetAwaiter().GetResult())
-                while (job.Chunks.TryRead(out var chunk)) all.AddRange(chunk.Samples);
+            // A failed or evicted job rethrows its error here: the line fails, the run goes on.
+            try
+            {
+                while (job.Chunks.WaitToReadAsync().AsTask().GetAwaiter().GetResult())
+                    while (job.Chunks.TryRead(out var chunk)) all.AddRange(chunk.Samples);
+            }
+            catch (Exception) when (job.Error is not null) { all.Clear(); }
             ct.ThrowIfCancellationRequested();
             if (job.Error is { } error) problems.Add(error.Message);
             samples = all.ToArray();

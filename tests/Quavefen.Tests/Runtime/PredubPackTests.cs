@@ -7,6 +7,7 @@ using Quavefen.Platform.Games.UnityAudioClips;
 using Quavefen.Runtime.Packs;
 using Quavefen.Runtime.Predub;
 using Quavefen.Tests.Core;
+using Quavefen.Tts;
 
 namespace Quavefen.Tests.Runtime;
 
@@ -109,9 +110,38 @@ public class PredubPackTests(RunningHost fixture)
         Assert.NotNull(clip);
         Assert.Equal(fixture.Host.Synth!.SampleRate, clip.SampleRate);
         Assert.InRange(clip.Samples.Length * 1000.0 / clip.SampleRate, 2150, 2250);
-        Assert.Null(predub.Find(profile, registry, captain, Lines[0]));   // not his line
+        Assert.NotNull(predub.Find(profile, registry, registry.GetDefault(), Lines[0]));   // Anna's line, though no name plate showed
 
         await PackIsBuiltOfferedInstalledAndServed(profile);
+    }
+
+    [Fact]
+    public async Task ARepeatedLineIsOneClipAndAFastCharacterIsPreDubbedAtTheSpeedOfLiveSpeech()
+    {
+        var predub = fixture.Host.Predub;
+        var quay = new GameIdentity { GameId = "quay-nights", DisplayName = "Quay Nights", ExeName = "Quay Nights.exe" };
+        ScriptLine[] lines = [new("1", "Mara", "Wir legen um zehn Uhr ab."), new("2", "Mara", "Wir legen um zehn Uhr ab."), new("3", "Mara", "Gute Nacht.")];
+        predub.Scripts.Save(new GameScript { GameId = quay.GameId, Source = "memory", Language = "de", Lines = lines });
+        var profile = fixture.Host.Profiles.GetOrCreate(quay);
+        var registry = new CharacterRegistry(profile.Characters);
+        registry.Add(new Character { Name = "Mara", Voice = new VoiceSettings { Speed = 1.2 } });
+
+        var plan = predub.Plan(profile)!;
+        Assert.Equal(2, plan.Total);
+        Assert.True(predub.Start(profile));
+        var finished = await Until(predub, p => p.GameId == quay.GameId && p.State == PredubState.Completed);
+        Assert.Equal(finished.Total, finished.Done);
+        Assert.False(predub.Start(profile));
+
+        var mara = registry.FindByName("Mara")!;
+        var clip = predub.Find(profile, registry, mara, lines[1])!;
+        var synth = fixture.Host.Synth!;
+        var live = synth.Enqueue(new SpeechRequest { Text = lines[1].Text, Voice = plan.Items[1].Voice, Settings = mara.Voice,
+            Priority = SpeechPriority.CurrentLine, Style = plan.Items[1].Delivery.Style, PauseScale = plan.Items[1].Delivery.PauseScale });
+        Assert.True(synth.ForegroundActive());   // a live line holds the pre-dub run back
+        var samples = 0;
+        await foreach (var chunk in live.Chunks.ReadAllAsync()) samples += chunk.Samples.Length;
+        Assert.InRange(clip.Samples.Length, samples * 0.99, samples * 1.01);
     }
 
     private async Task PackIsBuiltOfferedInstalledAndServed(GameProfile profile)
