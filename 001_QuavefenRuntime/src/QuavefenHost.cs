@@ -376,7 +376,8 @@ public sealed class QuavefenHost : IDisposable
         Audio.Mixer.MasterVolume = (float)s.Volume;
         Cache.MaxBytes = s.CacheLimitMb * 1024L * 1024L;
         if (s.AutoDetectGames) StartDetection(); else StopDetection();
-        _session?.SetSchedulingMode(s.Scheduling);
+        // A game's own timing mode stays; the global one applies where the game has none.
+        if (_session?.Profile.SchedulingMode is null) _session?.SetSchedulingMode(s.Scheduling);
     }
 
     public async Task<string> SwitchBackendAsync(InferenceDevice device)

@@ -36,6 +36,9 @@ public sealed class SpeakerResolver(CharacterRegistry registry)
             decision = new SpeakerDecision(registry.GetDefault(), Fallback, false);
         }
         var character = decision.Character;
+        // The character learns its line's colour; a new colour character was made with it.
+        if (color is { } learned && !character.IsDefault && !(decision.IsNew && character.Origin == CharacterOrigin.Color))
+            character.LearnColor(learned);
         character.LineCount++;
         character.LastSeen = DateTimeOffset.UtcNow;
         return decision;

@@ -52,8 +52,8 @@ public static class HardwareSignals
         BitConverter.GetBytes(1).CopyTo(query, 0);
         var result = new byte[64];
         if (!DeviceIoControl(handle, IOCTL_STORAGE_QUERY_PROPERTY, query, query.Length, result, result.Length, out _, 0)) return "unknown";
-        // STORAGE_ADAPTER_DESCRIPTOR.BusType sits at byte 20.
-        return result[20] switch
+        // STORAGE_ADAPTER_DESCRIPTOR.BusType sits at byte 24.
+        return result[24] switch
         {
             1 => "SCSI", 3 => "ATA", 6 => "FibreChannel", 7 => "USB", 8 => "RAID", 10 => "SAS", 11 => "SATA",
             12 => "SD", 13 => "MMC", 15 => "FileBackedVirtual", 17 => "NVMe", _ => "unknown",

@@ -34,13 +34,16 @@ public sealed class WindowsOcr : IOcrBackend
     public async Task<OcrOutput> RecognizeAsync(CapturedImage image, double scale, CancellationToken ct)
     {
         var sw = Stopwatch.StartNew();
-        using var bitmap = SoftwareBitmap.CreateCopyFromBuffer(image.Pixels.AsBuffer(), BitmapPixelFormat.Bgra8,
-            image.Width, image.Height, BitmapAlphaMode.Premultiplied);
+        // Recognised at the scale the source chose; the boxes are mapped back by the actual size ratio.
+        var scaled = Math.Abs(scale - 1) > 0.01 ? Resample(image, scale) : image;
+        float fx = (float)image.Width / scaled.Width, fy = (float)image.Height / scaled.Height;
+        using var bitmap = SoftwareBitmap.CreateCopyFromBuffer(scaled.Pixels.AsBuffer(), BitmapPixelFormat.Bgra8,
+            scaled.Width, scaled.Height, BitmapAlphaMode.Premultiplied);
         var result = await _engine.RecognizeAsync(bitmap).AsTask(ct);
         var lines = result.Lines.Select(l =>
         {
-            var words = l.Words.Select(w => new OcrWord(w.Text,
-                new BoxF((float)w.BoundingRect.X, (float)w.BoundingRect.Y, (float)w.BoundingRect.Width, (float)w.BoundingRect.Height))).ToList();
+            var words = l.Words.Select(w => new OcrWord(w.Text, new BoxF((float)w.BoundingRect.X * fx, (float)w.BoundingRect.Y * fy,
+                (float)w.BoundingRect.Width * fx, (float)w.BoundingRect.Height * fy))).ToList();
             var box = words.Count == 0 ? default : words.Skip(1).Aggregate(words[0].Box, (a, w) => a.Union(w.Box));
             return new OcrLine(l.Text, words, box);
         }).ToList();

@@ -232,9 +232,9 @@ public sealed partial class SubtitleStabilizer
         ch.AbsentSince = null;
         ch.Misses = 0;
 
-        if (key == ch.Key || (key.Length < ch.Key.Length && ch.Key.StartsWith(key, StringComparison.Ordinal)))
+        if (key == ch.Key || (!_o.ExactSource && key.Length < ch.Key.Length && ch.Key.StartsWith(key, StringComparison.Ordinal)))
         {
-            // The same line again, or a partial re-read of it: the longer reading stays. Only a
+            // The same line again, or (OCR only) a partial re-read of it: the longer reading stays. Only a
             // fresh read of the screen confirms it.
             if (key == ch.Key) { ch.Text = text; ch.Block = block; }
             if (fresh) ch.Confirmations++;
@@ -264,7 +264,7 @@ public sealed partial class SubtitleStabilizer
             return;
         }
 
-        if (TextNorm.SameLine(ch.Key, key))
+        if (!_o.ExactSource && TextNorm.SameLine(ch.Key, key))
         {
             // OCR jitter of the same line: the more confident reading wins, and it confirms.
             if (block.Confidence >= ch.BestConfidence)

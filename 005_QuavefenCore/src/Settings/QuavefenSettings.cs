@@ -16,7 +16,8 @@ public sealed class QuavefenSettings
     /// <summary>What the backend benchmark chose for <see cref="QualityMode.Auto"/>: "cpu" or "gpu".</summary>
     public string ChosenBackend { get; set; } = "cpu";
     public int GpuDeviceId { get; set; }
-    public int Threads { get; set; } = 4;
+    /// <summary>The speech engine's threads, which follow <see cref="Performance"/> from the next start.</summary>
+    public int Threads => Performance switch { PerformanceProfile.LowImpact => 2, PerformanceProfile.Fastest => 6, _ => 4 };
     public PerformanceProfile Performance { get; set; } = PerformanceProfile.Balanced;
     /// <summary>"auto" or an engine id.</summary>
     public string PredubEngine { get; set; } = "auto";

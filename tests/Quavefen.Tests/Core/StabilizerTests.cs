@@ -67,6 +67,16 @@ public class StabilizerTests
     }
 
     [Fact]
+    public void AnExactSourcesNewLineThatBeginsLikeThePreviousOrNearlyMatchesItIsSpokenWhole()
+    {
+        var s = Make(StabilizerOptions.ForExact());
+        Read(s, "Ich warte am Hafen auf dich.", complete: true);
+        Read(s, "Ich warte am Hafen.", complete: true);     // not a partial re-read: game text is exact
+        Read(s, "Ich warte im Hafen.", complete: true);     // not OCR jitter
+        Assert.Equal(["Ich warte am Hafen auf dich.", "Ich warte am Hafen.", "Ich warte im Hafen."], Committed.Select(c => c.SegmentText));
+    }
+
+    [Fact]
     public void ShortFlickerAndOcrJitterDoNotCommitTheLineAgain()
     {
         var s = Make(StabilizerOptions.ForOcr());

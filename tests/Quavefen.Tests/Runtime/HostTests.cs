@@ -52,6 +52,11 @@ public class HostTests(RunningHost fixture)
             await session.InvokeAsync(() => { });
             Assert.Equal(SchedulingMode.Natural, session.Scheduler.Mode);
             Assert.Equal(0.4f, Host.Audio.Mixer.MasterVolume, 3);
+            // The game's own timing mode, set as the Games page does, outlasts a settings save.
+            await session.InvokeAsync(() => { session.Profile.SchedulingMode = "Responsive"; session.Scheduler.Mode = SchedulingMode.Responsive; });
+            Host.Settings.Update(s => s.Volume = 0.5);
+            await session.InvokeAsync(() => { });
+            Assert.Equal(SchedulingMode.Responsive, session.Scheduler.Mode);
 
             // The editor of a running game changes its registry on the session's own thread.
             var anna = session.Characters.Add(new Character { Name = "Anna", Origin = CharacterOrigin.Detected });
@@ -114,6 +119,7 @@ public class SpeakerTests
         var byColour = resolver.Resolve(Line("Ich warte schon lange.", color: new TextColor(245, 215, 25)));
         Assert.Same(first.Character, byColour.Character);
         Assert.Equal(SpeakerResolver.ByColor, byColour.Confidence);
+        Assert.InRange(Assert.Single(first.Character.Colors).Center.FadeDeltaE(Lab.FromColor(yellow)), 0, 3);   // she learned it: the Home list shows it
 
         // An unknown colour is a new colour character, the same one the next time.
         var blue = resolver.Resolve(Line("Wer ist da?", color: new TextColor(40, 90, 240)));
