@@ -233,6 +233,8 @@ public partial class App : Application
     public void ShowRegionSelector(DubbingSession session)
     {
         var sel = new Windows.RegionSelector(session.Window);
+        // Hidden while the player draws, so the selector shows the game rather than Quavefen.
+        _window?.Hide();
         if (sel.ShowDialog() == true && sel.Region is { } r)
         {
             session.SetUserRegion(r);

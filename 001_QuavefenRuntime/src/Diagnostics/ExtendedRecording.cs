@@ -5,6 +5,7 @@ using Quavefen.Core.Text;
 using Quavefen.Platform.Capture;
 using Quavefen.Platform.Diagnostics;
 using Quavefen.Platform.Ocr;
+using Quavefen.Runtime.Sources.Ocr;
 
 namespace Quavefen.Runtime.Diagnostics;
 
@@ -34,6 +35,7 @@ public sealed class ExtendedRecording : IDisposable
     private readonly List<object> _discovery = new();
     private readonly List<VisualSample> _samples = new();
     private readonly HashSet<DubbingSession> _attached = new();
+    private readonly HashSet<OcrSubtitleSource> _ocrs = new();
     private TimeSpan? _stoppedAt;
 
     public event Action<RecordingStopReason>? Stopped;
@@ -60,14 +62,27 @@ public sealed class ExtendedRecording : IDisposable
         var sources = session.Sources;
         sources.EventObserved += OnEvent;
         sources.Observed += OnObservation;
-        if (sources.Ocr is { } ocr)
+        // The OCR fallback starts later, when the manager switches to it.
+        sources.Switched += OnSwitched;
+        Hook(sources.Ocr);
+    }
+
+    private void OnSwitched(Sources.SourceSwitch _)
+    {
+        List<DubbingSession> sessions;
+        lock (_gate) sessions = _attached.ToList();
+        foreach (var session in sessions) Hook(session.Sources.Ocr);
+    }
+
+    private void Hook(OcrSubtitleSource? ocr)
+    {
+        if (ocr is null) return;
+        lock (_gate) if (!IsRunning || !_ocrs.Add(ocr)) return;
+        ocr.DiscoveryPass += OnDiscovery;
+        if (_includeSamples)
         {
-            ocr.DiscoveryPass += OnDiscovery;
-            if (_includeSamples)
-            {
-                ocr.KeepSamples = () => IsRunning && _samples.Count < MaxSamples;
-                ocr.SampleAvailable += OnSample;
-            }
+            ocr.KeepSamples = () => IsRunning && _samples.Count < MaxSamples;
+            ocr.SampleAvailable += OnSample;
         }
     }
 
@@ -75,18 +90,24 @@ public sealed class ExtendedRecording : IDisposable
     {
         _host.SessionStarted -= Attach;
         lock (_gate)
+        {
             foreach (var session in _attached)
             {
                 session.Sources.EventObserved -= OnEvent;
                 session.Sources.Observed -= OnObservation;
-                if (session.Sources.Ocr is { } ocr)
-                {
-                    ocr.DiscoveryPass -= OnDiscovery;
-                    ocr.SampleAvailable -= OnSample;
-                    ocr.KeepSamples = null;
-                }
+                session.Sources.Switched -= OnSwitched;
             }
+            foreach (var ocr in _ocrs)
+            {
+                ocr.DiscoveryPass -= OnDiscovery;
+                ocr.SampleAvailable -= OnSample;
+                ocr.KeepSamples = null;
+            }
+        }
     }
+
+    /// <summary>The images recorded so far, to be checked before the report is saved.</summary>
+    public IReadOnlyList<VisualSample> Samples { get { lock (_gate) return _samples.ToList(); } }
 
     private double At => Math.Round(_clock.Elapsed.TotalSeconds, 3);
 

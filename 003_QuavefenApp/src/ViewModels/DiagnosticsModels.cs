@@ -8,6 +8,17 @@ public sealed class SampleItem
     public required int Id { get; init; }
     public required BitmapImage Image { get; init; }
     public required string Caption { get; init; }
+
+    /// <summary>A PNG as a WPF image, decoded at once.</summary>
+    public static BitmapImage Png(byte[] png)
+    {
+        var image = new BitmapImage();
+        image.BeginInit();
+        image.StreamSource = new MemoryStream(png);
+        image.CacheOption = BitmapCacheOption.OnLoad;
+        image.EndInit();
+        return image;
+    }
 }
 
 public sealed record ReportRow(ReportInfo Info)

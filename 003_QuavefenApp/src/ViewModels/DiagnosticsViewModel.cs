@@ -23,6 +23,8 @@ public sealed partial class DiagnosticsViewModel : ObservableObject
     public ObservableCollection<ReportRow> Reports { get; } = [];
     public ObservableCollection<MetricRow> Metrics { get; } = [];
     public ObservableCollection<SourceRow> Sources { get; } = [];
+    /// <summary>A finished recording's images, to be checked before it is saved.</summary>
+    public ObservableCollection<SampleItem> Samples { get; } = [];
 
     [ObservableProperty] private ReportRow? _selectedReport;
     [ObservableProperty] private bool _includeSamples;
@@ -70,6 +72,12 @@ public sealed partial class DiagnosticsViewModel : ObservableObject
         RecordingText = rec is null ? "Keine Aufzeichnung"
             : rec.IsRunning ? $"Aufzeichnung läuft seit {rec.Elapsed:mm\\:ss}"
             : $"Aufgezeichnet: {rec.Elapsed:mm\\:ss} – speichern oder verwerfen";
+        var samples = rec is { IsRunning: false } ? rec.Samples : [];
+        if (samples.Count == Samples.Count) return;
+        Samples.Clear();
+        foreach (var s in samples)
+            Samples.Add(new SampleItem { Id = s.Id, Image = SampleItem.Png(s.Png),
+                Caption = $"Ausschnitt {s.Id} · {s.Time:HH:mm:ss}" + (s.MaskedWords > 0 ? $" · {s.MaskedWords} Wörter verdeckt" : "") });
     }
 
     [RelayCommand]

@@ -13,6 +13,7 @@ namespace Quavefen.App.Windows;
 public partial class OverlayWindow : Window
 {
     private const int GWL_EXSTYLE = -20, WS_EX_TRANSPARENT = 0x20, WS_EX_TOOLWINDOW = 0x80, WS_EX_NOACTIVATE = 0x08000000;
+    private const uint WDA_EXCLUDEFROMCAPTURE = 0x11;
 
     public OverlayWindow()
     {
@@ -22,6 +23,8 @@ public partial class OverlayWindow : Window
         {
             var hwnd = NativeWindow.Handle(this);
             SetWindowLong(hwnd, GWL_EXSTYLE, GetWindowLong(hwnd, GWL_EXSTYLE) | WS_EX_TRANSPARENT | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE);
+            // Out of screen capture, so the duplication and GDI fallbacks never read its labels as dialogue.
+            SetWindowDisplayAffinity(hwnd, WDA_EXCLUDEFROMCAPTURE);
         };
     }
 
@@ -43,4 +46,5 @@ public partial class OverlayWindow : Window
 
     [DllImport("user32.dll")] private static extern int GetWindowLong(nint hwnd, int index);
     [DllImport("user32.dll")] private static extern int SetWindowLong(nint hwnd, int index, int value);
+    [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
 }

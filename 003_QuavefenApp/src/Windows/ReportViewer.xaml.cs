@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Imaging;
 using Quavefen.Runtime.Diagnostics;
 
 namespace Quavefen.App.Windows;
@@ -22,14 +21,6 @@ public partial class ReportViewer : Window
         Picture.Visibility = entry.Image is null ? Visibility.Collapsed : Visibility.Visible;
         Text.Visibility = entry.Image is null ? Visibility.Visible : Visibility.Collapsed;
         Text.Text = entry.Text ?? "";
-        if (entry.Image is { } png)
-        {
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.StreamSource = new MemoryStream(png);
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.EndInit();
-            Picture.Source = image;
-        }
+        if (entry.Image is { } png) Picture.Source = ViewModels.SampleItem.Png(png);
     }
 }

@@ -54,7 +54,7 @@ public sealed class QuavefenSettings
     // Diagnostics
     public string DiagnosticsHotkey { get; set; } = "Strg+Umschalt+F9";
     public int ExtendedRecordingMaxMinutes { get; set; } = 10;
-    public bool ExtendedRecordingIncludeTexts { get; set; } = true;
+    public bool ExtendedRecordingIncludeTexts { get; set; }
     public int DiagnosticsRetentionDays { get; set; } = 14;
     public int DiagnosticsMaxReports { get; set; } = 20;
 

@@ -153,7 +153,7 @@ public class SpeakerTests
         }
         var voices = registry.Snapshot().ToDictionary(c => c.Name, c => c.Voice.VoiceId);
         Assert.Equal("de-male-1", voices["Herr Meier"]);
-        Assert.Equal("de-female-1", voices["Frau Schulz"]);
-        Assert.Equal("de-narrator-1", voices[CharacterRegistry.DefaultName]);
+        Assert.Equal("female-de-1", voices["Frau Schulz"]);
+        Assert.Equal("de-narrator-deep-1", voices[CharacterRegistry.DefaultName]);
     }
 }
