@@ -113,11 +113,16 @@ public sealed class PredubService : IDisposable
 
     public Task<PredubPlan?> EstimateAsync(GameProfile profile, CancellationToken ct) => Task.Run(() => Plan(profile), ct);
 
+    /// <summary>The character of a script speaker: the narrator for none, else the one of that name; null for a name not met yet.</summary>
+    private static Character? Known(CharacterRegistry registry, string? speaker) =>
+        string.IsNullOrWhiteSpace(speaker) || NameLexicon.IsNarrator(speaker) ? registry.GetDefault()
+        : registry.FindByName(SpeakerLabelParser.NormalizeName(speaker.Trim()), tolerant: false);
+
     private static Character CharacterFor(CharacterRegistry registry, string? speaker)
     {
-        if (string.IsNullOrWhiteSpace(speaker) || NameLexicon.IsNarrator(speaker)) return registry.GetDefault();
-        var name = SpeakerLabelParser.NormalizeName(speaker.Trim());
-        return registry.FindByName(name, tolerant: false) ?? registry.Add(new Character
+        if (Known(registry, speaker) is { } known) return known;
+        var name = SpeakerLabelParser.NormalizeName(speaker!.Trim());
+        return registry.Add(new Character
         {
             Name = name, Origin = CharacterOrigin.Detected, Presentation = NameLexicon.Guess(name).Presentation,
         });
@@ -157,9 +162,7 @@ public sealed class PredubService : IDisposable
     {
         var text = SpeechText.StripStageDirections(line.Text);
         var language = LanguageFor(profile, _settings.Current, line.Text);
-        var speaker = string.IsNullOrWhiteSpace(line.Speaker) || NameLexicon.IsNarrator(line.Speaker) ? characters.GetDefault()
-            : characters.FindByName(SpeakerLabelParser.NormalizeName(line.Speaker.Trim()), tolerant: false);
-        foreach (var who in new[] { speaker, character }.OfType<Character>().Distinct())
+        foreach (var who in new[] { Known(characters, line.Speaker), character }.OfType<Character>().Distinct())
             foreach (var modelKey in Engines.ModelKeys())
                 if (Library.TryGet(KeyOf(profile, who, text, language, modelKey)) is { } clip) return clip;
         return null;
