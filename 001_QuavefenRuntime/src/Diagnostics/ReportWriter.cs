@@ -88,8 +88,10 @@ public sealed class ReportWriter
         foreach (object? row in rows)
         {
             var node = JsonSerializer.SerializeToNode(row, Compact);
+            if (node is JsonValue val && val.TryGetValue<string>(out string? text))
+                node = Redactor.Text(text);
             Sanitize(node);
-            sb.Append(node!.ToJsonString(Compact)).Append('\n');
+            sb.Append(node?.ToJsonString(Compact) ?? "null").Append('\n');
         }
         _files.Add((name, Encoding.UTF8.GetBytes(sb.ToString()), schema));
     }
