@@ -110,6 +110,8 @@ public sealed class PredubEngines : IDisposable
         {
             var sw = Stopwatch.StartNew();
             long lastReport = 0;
+            var ended = false;
+            var reportGate = new object();
             try
             {
                 await store.InstallAsync(new Progress<InstallProgress>(p =>
@@ -127,8 +129,9 @@ public sealed class PredubEngines : IDisposable
                         "Verifying" => "Wird geprüft (SHA-256)…",
                         _ => p.Stage,
                     };
-                    SetInstall(new(id, true, p.Fraction, msg, null));
+                    lock (reportGate) if (!ended) SetInstall(new(id, true, p.Fraction, msg, null));
                 }), cts.Token);
+                lock (reportGate) ended = true;
                 SetInstall(new(id, false, 1, "Installiert und geprüft", null));
                 _trace.Add(TraceStage.System, 0, "predub", detail:
                     $"pre-dubbing model {id} installed in {sw.Elapsed.TotalSeconds:0} s");
@@ -140,10 +143,12 @@ public sealed class PredubEngines : IDisposable
             {
                 // Cancelling is shown as a pause because the store keeps the parts already
                 // downloaded.
+                lock (reportGate) ended = true;
                 SetInstall(new(id, false, 0, "Download pausiert – bereits geladene Teile bleiben erhalten", null));
             }
             catch (Exception e)
             {
+                lock (reportGate) ended = true;
                 SetInstall(new(id, false, 0, "Download fehlgeschlagen", Redactor.Text(e.Message)));
             }
             finally
