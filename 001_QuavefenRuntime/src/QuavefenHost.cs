@@ -156,7 +156,13 @@ public sealed class QuavefenHost : IDisposable
         // Passing endedByGame keeps the window out of the declined set. Otherwise auto-detection
         // would never pick it up again.
         if (resume is not null) StopSession(endedByGame: true);
-        Synth?.Dispose();
+        SpeechSynthesizer? old;
+        lock (_gate)
+        {
+            old = Synth;
+            Synth = null;
+        }
+        old?.Dispose();
         Synth = await Task.Run(() => new SpeechSynthesizer(new SynthesizerOptions
         {
             Models = Models, Voices = Voices, Device = device,
