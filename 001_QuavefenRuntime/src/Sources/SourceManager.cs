@@ -692,7 +692,7 @@ public sealed class SourceManager : IDisposable
         foreach (var (e, _, firstDetected) in due)
         {
             // Re-check: the primary may have claimed it while we were waiting.
-            if (_dedup.Check(e).IsDuplicate)
+            if (_dedup.Peek(e).IsDuplicate)
             {
                 Interlocked.Increment(ref _confirmedByWatchdog);
                 continue;
@@ -703,6 +703,13 @@ public sealed class SourceManager : IDisposable
             if (MonoClock.ToMs(now - firstDetected) < MaxHoldMs && PrimaryShows(e))
             {
                 lock (_gate) _held.Add((e, now + MonoClock.FromMs(250), firstDetected));
+                continue;
+            }
+
+            // Claimed only once it is no longer held, so the primary stays free to take it.
+            if (_dedup.Check(e).IsDuplicate)
+            {
+                Interlocked.Increment(ref _confirmedByWatchdog);
                 continue;
             }
 
