@@ -68,7 +68,7 @@ public sealed class UiaSubtitleSource : SubtitleSourceBase
                     if (h.text != it.Text) h = (it.Text, h.changes + 1, h.since);
                 }
                 else h = (it.Text, 0, now);
-                _history[it.Key] = h;
+                lock (_history) _history[it.Key] = h;
                 // Constant interface chrome: seen for a long time, never changed, filter says non-dialogue.
                 if (h.changes == 0 && MonoClock.ElapsedMs(h.since, now) > 5000 && !DialogueFilter.Classify(it.Text).IsDialogue) continue;
                 var w = _window.ClientScreenRect;
@@ -92,6 +92,11 @@ public sealed class UiaSubtitleSource : SubtitleSourceBase
     {
         ["elements"] = _reader.ElementsFound.ToString(), ["discoveries"] = _reader.Discoveries.ToString(),
         ["lastDiscoveryMs"] = _reader.LastDiscoveryMs.ToString("0.0"), ["lastReadMs"] = _reader.LastReadMs.ToString("0.0"),
-        ["reads"] = _reads.ToString(), ["changingElements"] = _history.Count(h => h.Value.changes > 0).ToString()
+        ["reads"] = _reads.ToString(), ["changingElements"] = CountChangingElements().ToString()
     };
+
+    private int CountChangingElements()
+    {
+        lock (_history) return _history.Count(h => h.Value.changes > 0);
+    }
 }

@@ -112,7 +112,7 @@ public sealed class OcrSubtitleSource : SubtitleSourceBase
         lock (_regions) _regions.AddUserRegion(r);
         // Per-region state is keyed by index into the confirmed list, which a new region may
         // reorder.
-        _state.Clear();
+        lock (_state) _state.Clear();
     }
 
     protected override void Run()
@@ -331,7 +331,7 @@ public sealed class OcrSubtitleSource : SubtitleSourceBase
         }
         // Any change to the confirmed set can shift region indices, so per-region state keyed by
         // index is dropped.
-        if (discovered.Count > 0 || dropped.Count > 0) _state.Clear();
+        if (discovered.Count > 0 || dropped.Count > 0) lock (_state) _state.Clear();
     }
 
     /// <summary>Tracks the bounding box of bright content in the coarse thumbnail,
@@ -407,7 +407,7 @@ public sealed class OcrSubtitleSource : SubtitleSourceBase
                 (int)(react.X * cw), (int)(react.Y * ch),
                 (int)(react.Width * cw), (int)(react.Height * ch));
 
-            if (!_state.TryGetValue(i, out var rs)) _state[i] = rs = new();
+            if (!_state.TryGetValue(i, out var rs)) lock (_state) _state[i] = rs = new();
 
             // A region never read yet (LastOcr 0) is read even without a new frame, so a newly
             // confirmed area gets blocks at once.
@@ -653,6 +653,12 @@ public sealed class OcrSubtitleSource : SubtitleSourceBase
     }
 
     public override IReadOnlyDictionary<string, string> Diagnostics()
+    {
+        // The capture thread changes the regions and the per-region state while the debug view reads them.
+        lock (_regions) lock (_state) return CollectDiagnostics();
+    }
+
+    private Dictionary<string, string> CollectDiagnostics()
     {
         var d = new Dictionary<string, string>
         {
