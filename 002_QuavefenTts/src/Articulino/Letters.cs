@@ -81,7 +81,11 @@ public static partial class Letters
             var norm = Normalize(seg);
             // Whitespace is checked on the raw segment, because Normalize removes leading and
             // trailing spaces.
-            if (norm.Length == 0) return;
+            if (norm.Length == 0)
+            {
+                if (ids.Count > 0 && ids[^1] != space && seg.Any(char.IsWhiteSpace)) { ids.Add(space); lang.Add(cur); }
+                return;
+            }
 
             // Leerzeichen an Segmentgrenzen erhalten, ohne sie zu verdoppeln.
             if (ids.Count > 0 && char.IsWhiteSpace(seg[0]) && ids[^1] != space)
