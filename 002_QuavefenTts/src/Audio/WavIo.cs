@@ -33,7 +33,7 @@ public static class WavIo
             {
                 // For a truncated file, the size is clamped to the bytes actually present, so a
                 // short file still reads.
-                size = Math.Min(size, b.Length - body);
+                size = (int)Math.Min((uint)size, (uint)(b.Length - body));
                 int bytesPerSample = bits / 8;
                 int frames = size / (bytesPerSample * channels);
                 var mono = new float[frames];

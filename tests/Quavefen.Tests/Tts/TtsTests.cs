@@ -122,6 +122,11 @@ public class AudioTests
         Assert.Equal(24000, rate);
         Assert.Equal(tone.Length, samples.Length);
         Assert.InRange(samples[1234] - tone[1234], -1e-4f, 1e-4f);
+        // A streamed WAV leaves its data length unknown (all ones): the samples present are read.
+        var streamed = File.ReadAllBytes(path);
+        streamed.AsSpan(streamed.AsSpan().IndexOf("data"u8) + 4, 4).Fill(0xFF);
+        File.WriteAllBytes(path, streamed);
+        Assert.Equal(tone.Length, WavIo.ReadMono(path).Samples.Length);
 
         Assert.Equal(36000, DurationFit.Fit(tone, 24000, 1500).Length);
         var shorter = DurationFit.Fit(tone, 24000, 600);
