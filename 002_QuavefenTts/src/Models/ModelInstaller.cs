@@ -210,7 +210,14 @@ public sealed class ModelInstaller
         if (set is ModelSet.Gpu && !IsGpuPrepared())
         {
             progress?.Report(new InstallProgress("Preparing GPU graphs", "", total, total));
-            await Task.Run(() => PrepareDirectMl(progress, ct), ct);
+            try
+            {
+                await Task.Run(() => PrepareDirectMl(progress, ct), ct);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                throw new ModelInstallException($"Preparing GPU graphs failed: {e.Message}", e);
+            }
         }
     }
 
