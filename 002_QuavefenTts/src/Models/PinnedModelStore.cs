@@ -187,10 +187,8 @@ public sealed class PinnedModelStore
 
     public void Remove()
     {
-        // Deletes the parent of Root, i.e. the model's directory, so every revision of this model
-        // id is removed, not only this one.
-        var model = Path.GetDirectoryName(Root)!;
-        if (Directory.Exists(model)) Directory.Delete(model, recursive: true);
+        // Deletes only Root, i.e. this revision's directory; other revisions of this model id stay.
+        if (Directory.Exists(Root)) Directory.Delete(Root, recursive: true);
     }
 
     public long InstalledBytes()

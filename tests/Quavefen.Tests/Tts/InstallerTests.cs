@@ -51,6 +51,11 @@ public class InstallerTests
         Assert.Empty(await store.VerifyAsync(CancellationToken.None));
         await store.InstallAsync(null, CancellationToken.None);
         Assert.Equal(2, source.Requests.Count);      // installed: nothing fetched again
+
+        var otherRevision = Directory.CreateDirectory(Path.Combine(dir.Path, "tiny", "fedcba987654")).FullName;
+        store.Remove();
+        Assert.False(store.IsInstalled());
+        Assert.True(Directory.Exists(otherRevision)); // another build's revision stays
     }
 
     [Fact]
