@@ -408,6 +408,7 @@ public sealed class SpeechSynthesizer : IDisposable
         var done = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
         lock (_gate)
         {
+            _pendingSwitch?.Done.TrySetCanceled();
             _pendingSwitch = (device, done);
         }
         _signal.Set();
