@@ -99,7 +99,15 @@ public sealed partial class CharactersViewModel : ObservableObject
     /// CharacterAdded may be raised off the UI thread, so the reload is marshalled through
     /// MainViewModel.Ui before touching the bound collections.
     /// </summary>
-    private void OnRegistryChanged(Character a) => MainViewModel.Ui(LoadItems);
+    private void OnRegistryChanged(Character a) => MainViewModel.Ui(() =>
+    {
+        if (!Dirty) { LoadItems(); return; }
+        var (keep, name, voice, speed, pitch, gain) = (Selected?.Id, EditName, EditVoice, EditSpeed, EditPitch, EditGain);
+        LoadItems();
+        if (Selected?.Id != keep) return;
+        EditName = name; EditVoice = voice; EditSpeed = speed; EditPitch = pitch; EditGain = gain;
+        Dirty = true;
+    });
 
     private void LoadItems()
     {
