@@ -324,13 +324,14 @@ public sealed partial class SettingsViewModel : ObservableObject
         {
             var chosen = await _main.Host.BenchmarkBackendsAsync(
                 new Progress<string>(p => BenchmarkStatus = p), CancellationToken.None);
-            BenchmarkStatus = string.Join(" · ", _main.Host.LastBenchmarks.Select(b => b.Error is null
+            var results = string.Join(" · ", _main.Host.LastBenchmarks.Select(b => b.Error is null
                 ? $"{b.Backend.ToUpperInvariant()} {b.MedianMs:N0} ms pro Zeile"
                 : $"{b.Backend.ToUpperInvariant()} nicht verfügbar ({b.Error})"))
                 + " → Der automatische Modus nutzt die " + chosen.ToUpperInvariant() + ".";
+            BenchmarkStatus = results;
             // Only the automatic mode depends on the benchmark result; a fixed quality mode keeps
             // its backend.
-            if (Quality == QualityMode.Automatic) await ApplyBackendAsync();
+            if (Quality == QualityMode.Automatic) { await ApplyBackendAsync(); BenchmarkStatus ??= results; }
         }
         catch (Exception ex) { BenchmarkStatus = "Test fehlgeschlagen: " + ex.Message; }
         finally { Busy = false; }
@@ -348,8 +349,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             return;
         }
         var error = await host.SwitchBackendAsync(target);
-        // On success the status is cleared, which also removes the message written by the
-        // benchmark.
+        // On success the status is cleared; RunBenchmark then shows its results again.
         BenchmarkStatus = error is null ? null : "Wechsel fehlgeschlagen: " + error;
     }
 
