@@ -80,6 +80,7 @@ public sealed class DxgiDuplicationCapture : ICaptureBackend
     {
         if (_dup is null || _device is null || _context is null) return;
         var r = _dup.AcquireNextFrame(0, out var info, out var res);
+        if (r == Vortice.DXGI.ResultCode.AccessLost) r.CheckError();
         if (r.Failure) return; // Unavailable = no new frame
         try
         {
