@@ -65,7 +65,7 @@ public static class ImageOps
                 for (int sy = 0; sy < f; sy += Math.Max(1, f / 3))
                     for (int sx = 0; sx < f; sx += Math.Max(1, f / 3))
                     {
-                        int i = ((y * f + sy) * img.Width + x * f + sx) * 4;
+                        int i = (Math.Min(y * f + sy, img.Height - 1) * img.Width + x * f + sx) * 4;
                         // perceptual luma
                         acc += 0.114f * px[i] + 0.587f * px[i + 1] + 0.299f * px[i + 2];
                         n++;

@@ -107,6 +107,8 @@ public class ImageTests
 
         var a = ImageOps.Thumbnail(img, 10, out var tw, out var th);
         Assert.Equal((10, 6), (tw, th));
+        ImageOps.Thumbnail(Image(100, 3, (_, _) => (9, 9, 9)), 10, out tw, out th);
+        Assert.Equal((10, 1), (tw, th));
         Assert.Equal(0, ImageOps.Difference(a, a));
         var b = ImageOps.Thumbnail(Image(100, 60, (_, _) => (0, 0, 0)), 10, out _, out _);
         Assert.True(ImageOps.Difference(a, b) > 10);
