@@ -46,7 +46,7 @@ public sealed class QuavefenTestGameAdapter : IMemoryAdapter
             if (!memory.TryRead(region.Base, head)) continue;
             // The first 16 of the 48 bytes hold the magic; version and root size follow at 16 and
             // 20.
-            if (!head[..16].SequenceEqual(MagicBytes)) continue;
+            if (!head[..16].SequenceEqual(MagicBytes.AsSpan(0, 16))) continue;
             root = region.Base;
             break;
         }
