@@ -95,18 +95,19 @@ public sealed class CharacterRegistry
 
     public Character GetDefault()
     {
+        Character? d;
         lock (_gate)
         {
-            var d = _state.Characters.FirstOrDefault(c => c.Origin == CharacterOrigin.Default);
+            d = _state.Characters.FirstOrDefault(c => c.Origin == CharacterOrigin.Default);
             if (d != null) return d;
             // Created lazily on first request, so the roster holds at most one default character
             // as long as only this method creates one.
             d = new Character { Name = DefaultName, Origin = CharacterOrigin.Default, Role = CharacterRole.Narrator, Presentation = Presentation.Unknown };
             _state.Characters.Add(d);
-            // Fires under the lock — unlike the other mutators.
-            CharacterAdded?.Invoke(d);
-            return d;
         }
+        // Fires after the lock is released, like the other mutators.
+        CharacterAdded?.Invoke(d);
+        return d;
     }
 
     public Character Add(Character c)
