@@ -151,7 +151,7 @@ public static partial class DeliveryAnalyzer
         // No sharp words, no emphasis — but a trailing ellipsis still softens
         // the line. (Checked on `cleaned`: direction markers like (whispers) at
         // the end of a sentence must not erase the ellipsis.)
-        if (trailing && scores.Count == 0) scores[SpeechStyle.Sad] = 0.6;
+        if (trailing && scores.Count == 0) scores[SpeechStyle.Sad] = 0.7;
 
         // Lines with no cues, punctuation or shouting stay Neutral.
         if (scores.Count == 0) return Delivery.Neutral;
