@@ -1,19 +1,21 @@
-using Quavefen.Core.Dialogue;
-
 namespace Quavefen.Platform.Ocr;
 
-/// <summary>A recognized visual block of lines.</summary>
-public sealed record OcrBlock
+/// <summary>Axis-aligned box in source pixels. Y grows downward. X is left.</summary>
+public readonly record struct BoxF(float X, float Y, float W, float H)
 {
-    public required IReadOnlyList<OcrLine> Lines { get; init; }
-    public required BoxF Box { get; init; }
-    public required string Text { get; init; }
-    public TextColor? Color { get; init; }
-    /// <summary>Color of the text-label glyphs alone.</summary>
-    public TextColor? LabelColor { get; init; }
-    /// <summary>Speaker name plate read for this block, if any.</summary>
-    public string? NamePlate { get; init; }
-    public TextColor? NamePlateColor { get; init; }
-    public float Confidence { get; init; }
-    public float LineHeight { get; init; }
+    public float Right => X + W;
+    public float Bottom => Y + H;
+    public float CenterY => Y + H / 2;
+    /// <summary>
+    /// Returns the smallest box covering both, with width and height taken from the combined
+    /// extremes.
+    /// </summary>
+    public BoxF Union(BoxF o) => new(Math.Min(X, o.X), Math.Min(Y, o.Y),
+        Math.Max(Right, o.Right) - Math.Min(X, o.X), Math.Max(Bottom, o.Bottom) - Math.Min(Y, o.Y));
 }
+
+public sealed record OcrWord(string Text, BoxF Box);
+public sealed record OcrLine(string Text, IReadOnlyList<OcrWord> Words, BoxF Box);
+
+/// <summary>What one recognition pass read, and how long it took.</summary>
+public sealed record OcrOutput(IReadOnlyList<OcrLine> Lines, double ElapsedMs);
