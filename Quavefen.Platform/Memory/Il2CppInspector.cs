@@ -225,7 +225,7 @@ public sealed class Il2CppInspector
         foreach (var (f, _) in InstanceFields(cls))
         {
             if (budget.Left <= 0) { row["$truncated"] = true; break; }
-            row[f.Name] = Value(obj + (int)f.Offset, f.TypeEnum, f.TypeData, depth, budget);
+            row[f.Name] = Value(obj + f.Offset, f.TypeEnum, f.TypeData, depth, budget);
         }
         return row;
     }
@@ -233,8 +233,8 @@ public sealed class Il2CppInspector
     private Dictionary<string, object?>? ListObject(nint list, nint klass, int depth, Budget budget, Dictionary<string, object?> row)
     {
         if (_rt.Field(klass, "_items") is not { } itemsF || _rt.Field(klass, "_size") is not { } sizeF) return row;
-        if (!_mem.TryReadI32(list + (int)sizeF.Offset, out int count) ||
-            !_mem.TryReadPtr(list + (int)itemsF.Offset, out var items)) return row;
+        if (!_mem.TryReadI32(list + sizeF.Offset, out int count) ||
+            !_mem.TryReadPtr(list + itemsF.Offset, out var items)) return row;
         row["$type"] = TypeName(itemsF).EndsWith("[]", StringComparison.Ordinal) ? "List<" + TypeName(itemsF)[..^2] + ">" : "List";
         row["count"] = count;
         if (count <= 0 || items == 0) return row;
@@ -255,8 +255,8 @@ public sealed class Il2CppInspector
         var refs = new List<nint>();
         if (_rt.TypeIndexOfObject(list, out var klass) != _list ||
             _rt.Field(klass, "_items") is not { } itemsF || _rt.Field(klass, "_size") is not { } sizeF ||
-            !_mem.TryReadI32(list + (int)sizeF.Offset, out int size) ||
-            !_mem.TryReadPtr(list + (int)itemsF.Offset, out var items) || size <= 0) return refs;
+            !_mem.TryReadI32(list + sizeF.Offset, out int size) ||
+            !_mem.TryReadPtr(list + itemsF.Offset, out var items) || size <= 0) return refs;
         for (int i = 0; i < Math.Min(size, max); i++)
         {
             if (!_rt.TryReadArrayElement(items, i, out var e)) break;
@@ -277,7 +277,7 @@ public sealed class Il2CppInspector
         foreach (var n in names)
             foreach (var (f, _) in InstanceFields(klass))
                 if (f.Name == n && f.TypeEnum is 0x12 or 0x15 or 0x1C or 0x1D)
-                    return _mem.TryReadPtr(obj + (int)f.Offset, out var p) ? p : 0;
+                    return _mem.TryReadPtr(obj + f.Offset, out var p) ? p : 0;
         return 0;
     }
 
@@ -286,7 +286,7 @@ public sealed class Il2CppInspector
         field = default;
         if (obj == 0 || !_mem.TryReadPtr(obj, out var klass)) return 0;
         foreach (var (f, _) in InstanceFields(klass))
-            if (f.Name == name) { field = f; return obj + (int)f.Offset; }
+            if (f.Name == name) { field = f; return obj + f.Offset; }
         return 0;
     }
 
@@ -310,7 +310,7 @@ public sealed class Il2CppInspector
             cls = GenericStruct(structField.TypeData);
         if (cls == 0 || _rt.Fields(cls) is not { } fs) return 0;
         foreach (var f in fs)
-            if (f.Name == name && !f.IsStatic) { field = f; return at + (int)f.Offset - 16; }
+            if (f.Name == name && !f.IsStatic) { field = f; return at + f.Offset - 16; }
         return 0;
     }
 
@@ -326,7 +326,7 @@ public sealed class Il2CppInspector
     {
         if (obj == 0 || !_mem.TryReadPtr(obj, out var k)) return null;
         foreach (var (f, _) in InstanceFields(k))
-            if (f.Name == name && f.TypeEnum == 0x0C) return Read<float>(obj + (int)f.Offset);
+            if (f.Name == name && f.TypeEnum == 0x0C) return Read<float>(obj + f.Offset);
         return null;
     }
 
@@ -335,7 +335,7 @@ public sealed class Il2CppInspector
         if (obj == 0 || !_mem.TryReadPtr(obj, out var k)) return null;
         foreach (var (f, _) in InstanceFields(k))
             if (f.Name == name && f.TypeEnum is 0x0A or 0x0B)
-                return _mem.TryReadU64(obj + (int)f.Offset, out var v) ? (long)v : null;
+                return _mem.TryReadU64(obj + f.Offset, out var v) ? (long)v : null;
         return null;
     }
 
@@ -345,7 +345,7 @@ public sealed class Il2CppInspector
         if (obj == 0 || !_mem.TryReadPtr(obj, out var k)) return null;
         foreach (var (f, _) in InstanceFields(k))
             if (f.Name == name && f.TypeEnum is 0x08 or 0x09 or 0x11)
-                return _mem.TryReadI32(obj + (int)f.Offset, out var v) ? v : null;
+                return _mem.TryReadI32(obj + f.Offset, out var v) ? v : null;
         return null;
     }
 
@@ -354,7 +354,7 @@ public sealed class Il2CppInspector
         if (obj == 0 || !_mem.TryReadPtr(obj, out var k)) return null;
         foreach (var (f, _) in InstanceFields(k))
             if (f.Name == name && f.TypeEnum == 0x0E)
-                return _mem.TryReadPtr(obj + (int)f.Offset, out var s) && _rt.TryReadString(s, maxChars, out var str) ? str : null;
+                return _mem.TryReadPtr(obj + f.Offset, out var s) && _rt.TryReadString(s, maxChars, out var str) ? str : null;
         return null;
     }
 
@@ -367,7 +367,7 @@ public sealed class Il2CppInspector
         if (obj == 0 || !_mem.TryReadPtr(obj, out var k)) return null;
         foreach (var (f, _) in InstanceFields(k))
             if (f.Name == name && f.TypeEnum == 0x02)
-                return _mem.TryReadU8(obj + (int)f.Offset, out var b) ? b != 0 : null;
+                return _mem.TryReadU8(obj + f.Offset, out var b) ? b != 0 : null;
         return null;
     }
 
@@ -377,7 +377,7 @@ public sealed class Il2CppInspector
         var row = new Dictionary<string, object?> { ["$class"] = ClassOf(obj) };
         if (obj == 0 || !_mem.TryReadPtr(obj, out var k)) return row;
         foreach (var (f, _) in InstanceFields(k))
-            if (f.TypeEnum == 0x0E && _mem.TryReadPtr(obj + (int)f.Offset, out var s) && s != 0)
+            if (f.TypeEnum == 0x0E && _mem.TryReadPtr(obj + f.Offset, out var s) && s != 0)
                 row[f.Name] = Str(s);
         return row;
     }
@@ -396,7 +396,7 @@ public sealed class Il2CppInspector
         // are left out.
         foreach (var f in fs.Where(f => f.IsStatic && !f.IsLiteral && !f.IsThreadStatic && f.Offset >= 0
                                         && f.TypeEnum is 0x12 or 0x1C))
-            if (_mem.TryReadPtr(sv + (int)f.Offset, out var o) && o != 0) refs.Add((f.Name, o, ClassOf(o)!));
+            if (_mem.TryReadPtr(sv + f.Offset, out var o) && o != 0) refs.Add((f.Name, o, ClassOf(o)!));
         return refs;
     }
 
@@ -424,7 +424,7 @@ public sealed class Il2CppInspector
             // result.
             if (depth >= levels || klass == _list || klass == _string) continue;
             foreach (var (f, _) in InstanceFields(cls))
-                if (f.TypeEnum == 0x12 && _mem.TryReadPtr(obj + (int)f.Offset, out var o) && o != 0)
+                if (f.TypeEnum == 0x12 && _mem.TryReadPtr(obj + f.Offset, out var o) && o != 0)
                     q.Enqueue((o, path + "." + f.Name, depth + 1));
         }
         return found;
@@ -477,7 +477,7 @@ public sealed class Il2CppInspector
             nint e = arr + 0x20 + i * stride;                       // SZARRAY data origin
             // When nothing has been freed, every slot below count is live and the "next" read is
             // skipped; a failed read also keeps the entry rather than dropping it.
-            if (free <= 0 || nextF.Name == null || !_mem.TryReadI32(e + (int)nextF.Offset - 16, out int next) || next >= -1)
+            if (free <= 0 || nextF.Name == null || !_mem.TryReadI32(e + nextF.Offset - 16, out int next) || next >= -1)
                 entries.Add(e);
         }
         return entries;
@@ -505,7 +505,7 @@ public sealed class Il2CppInspector
     {
         var row = new Dictionary<string, object?> { ["$struct"] = name };
         foreach (var f in (_rt.Fields(klass) ?? Array.Empty<Il2CppField>()).Where(f => !f.IsStatic && !f.IsLiteral))
-            row[f.Name] = Value(at + (int)f.Offset - 16, f.TypeEnum, f.TypeData, depth - 1, budget);
+            row[f.Name] = Value(at + f.Offset - 16, f.TypeEnum, f.TypeData, depth - 1, budget);
         return row;
     }
 
@@ -627,7 +627,7 @@ public sealed class Il2CppInspector
         if (depth < 0 || budget.Left <= 0) return "(" + Metadata.FullName(def) + ")";
         var row = new Dictionary<string, object?> { ["$struct"] = Metadata.FullName(def) };
         foreach (var f in insts)
-            row[f.Name] = Value(at + (int)f.Offset - 16, f.TypeEnum, f.TypeData, depth - 1, budget);
+            row[f.Name] = Value(at + f.Offset - 16, f.TypeEnum, f.TypeData, depth - 1, budget);
         return row;
     }
 
@@ -642,7 +642,7 @@ public sealed class Il2CppInspector
         foreach (var f in fs.Where(f => f.IsStatic && !f.IsLiteral && !f.IsThreadStatic && f.Offset >= 0))
         {
             if (budget.Left <= 0) { row["$truncated"] = true; break; }
-            row[f.Name] = Value(sv + (int)f.Offset, f.TypeEnum, f.TypeData, depth, budget);
+            row[f.Name] = Value(sv + f.Offset, f.TypeEnum, f.TypeData, depth, budget);
         }
         return row;
     }

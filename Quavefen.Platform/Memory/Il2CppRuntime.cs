@@ -124,7 +124,7 @@ public sealed partial class Il2CppRuntime
 			var slots = new List<(int Section, int Offset)>();
 			for (int s = 0; s < data.Count; s++)
 				for (int at = 0; at + 8 <= data[s].Bytes.Length; at += 8)
-					if ((long)BinaryPrimitives.ReadInt64LittleEndian(data[s].Bytes.AsSpan(at)) == (long)copy)
+					if (BinaryPrimitives.ReadInt64LittleEndian(data[s].Bytes.AsSpan(at)) == copy)
 						slots.Add((s, at));
 			diag.Structure["metadataSlots"] = slots.Count.ToString();
 
@@ -139,7 +139,7 @@ public sealed partial class Il2CppRuntime
 				// The window is 1 KiB either side of the slot, clipped to the section's bounds.
 				for (int table = Math.Max(0, at - 1024); table + 8 <= Math.Min(bytes.Length, at + 1024); table += 8)
 				{
-					long pointer = (long)BinaryPrimitives.ReadInt64LittleEndian(bytes.AsSpan(table));
+					long pointer = BinaryPrimitives.ReadInt64LittleEndian(bytes.AsSpan(table));
 					// The set removes duplicates across slots and keeps the full scan from
 					// retrying pointers already tried here.
 					if (!Plausible(pointer) || !classes.Add(pointer))
@@ -168,7 +168,7 @@ public sealed partial class Il2CppRuntime
 				byte[] bytes = data[s].Bytes;
 				for (int at = 0; at + 8 <= bytes.Length && probed < 250000; at += 8)
 				{
-					long pointer = (long)BinaryPrimitives.ReadInt64LittleEndian(bytes.AsSpan(at));
+					long pointer = BinaryPrimitives.ReadInt64LittleEndian(bytes.AsSpan(at));
 					if (!Plausible(pointer) || classes.Contains(pointer))
 						continue;
 
@@ -333,7 +333,7 @@ public sealed partial class Il2CppRuntime
 		var populated = new List<int>();
 		for (int i = 0; i < count; i++)
 		{
-			long p = (long)BinaryPrimitives.ReadInt64LittleEndian(entries.AsSpan(i * 8));
+			long p = BinaryPrimitives.ReadInt64LittleEndian(entries.AsSpan(i * 8));
 			if (p == 0) continue;
 			// A single nonzero entry that is not a plausible pointer rejects the whole table.
 			if (!Plausible(p)) return false;

@@ -25,8 +25,8 @@ internal static class ReportSections
     public static void AddState(ReportWriter w, QuavefenHost host, DubbingSession? session, long traceStart, string noGame)
     {
         w.AddJson("system.json", "quavefen.system/1", System(host));
-        w.AddJson("game.json", "quavefen.game/1", Game(session) ?? (object)new { status = noGame });
-        w.AddJson("detection-sources.json", "quavefen.detection-sources/1", Sources(session) ?? (object)new { status = noGame });
+        w.AddJson("game.json", "quavefen.game/1", Game(session) ?? new { status = noGame });
+        w.AddJson("detection-sources.json", "quavefen.detection-sources/1", Sources(session) ?? new { status = noGame });
         w.AddJson("performance.json", "quavefen.performance/1", new { latency = Performance(host.Metrics), engine = Engine(host) });
         w.AddJson("errors.json", "quavefen.errors/1", Errors(host.Trace, host.Notices, session, traceStart));
     }
