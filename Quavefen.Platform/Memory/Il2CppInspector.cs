@@ -514,7 +514,7 @@ public sealed class Il2CppInspector
         var items = new List<object?>();
         // Generic value-type elements are read inline only when StructArray confirms the element
         // class and stride.
-        if (element is (0x15, _) && StructArray(arr, out var sfs, out int stride) &&
+        if (element is (0x15, _) && StructArray(arr, out _, out int stride) &&
             _mem.TryReadPtr(arr, out var e) && _mem.TryReadPtr(e + 64, out var felem))
         {
             string sname = _rt.ClassNameOfObject(arr)?.TrimEnd('[', ']') ?? "struct";
