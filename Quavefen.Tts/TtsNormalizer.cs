@@ -24,6 +24,6 @@ public static partial class TtsNormalizer
 
     // Last word followed by trailing blanks
     [GeneratedRegex(@"([A-Za-zÄÖÜäöüß]+)[ \t]+$")]
-    private static partial Regex TrailingWordRegex2();
+    private static partial Regex TrailingWordBeforeBlanksRegex();
 }
 #endregion

@@ -27,7 +27,7 @@ public sealed class Il2CppProbe : IDisposable
     private readonly int _kickStarter;
 
     public Il2CppMetadata Metadata => _rt.Metadata;
-    internal Il2CppRuntime Runtime_ => _rt;
+    internal Il2CppRuntime Il2CppRuntime => _rt;
     internal Il2CppInspector Inspector => _ins;
     public bool HasAdventureCreator => _kickStarter >= 0;
 
