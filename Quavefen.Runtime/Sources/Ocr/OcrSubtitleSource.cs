@@ -420,10 +420,10 @@ public sealed class OcrSubtitleSource : SubtitleSourceBase
             }
 
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            var cst_ = _capture.TryGetRegion(crect, out var regionImg);
+            var st = _capture.TryGetRegion(crect, out var regionImg);
             _lastCaptureMs = sw.Elapsed.TotalMilliseconds;
             Metrics.CaptureMs.Add(_lastCaptureMs);
-            if (!HandleStatus(cst_) || regionImg is null) { blocks.AddRange(rs.Blocks); continue; }
+            if (!HandleStatus(st) || regionImg is null) { blocks.AddRange(rs.Blocks); continue; }
             _captureCount++;
             // The observation carries the capture time of the newest frame.
             frameTime = regionImg.Timestamp;
