@@ -490,10 +490,10 @@ public sealed class DubbingSession : IDisposable, IPlaybackPort
         var elapsedMs = whole ? MonoClock.ToMs(MonoClock.Now - e.Timeline.FirstVisible) : 0;
 
         var key = KeyFor(character, voice, text, language, delivery, overlap, out var tempo, lineLetters, elapsedMs, expected);
-        var prefetchK = PrefetchKey(character.Id, text);
+        var prefetchKey = PrefetchKey(character.Id, text);
 
-        _prefetch.TryGetValue(prefetchK, out var prefetched);
-        var line2 = new SpokenLine
+        _prefetch.TryGetValue(prefetchKey, out var prefetched);
+        var spoken = new SpokenLine
         {
             LineId = e.LineId,
             CharacterId = character.Id,
@@ -513,15 +513,15 @@ public sealed class DubbingSession : IDisposable, IPlaybackPort
             head.State is not (UtteranceState.Finished or UtteranceState.Abandoned))
         {
             Scheduler.Cover(head, e.LineId);
-            line2.Outcome = "mit der vorigen Zeile in einem Stück";
-            AddRecent(line2);
+            spoken.Outcome = "mit der vorigen Zeile in einem Stück";
+            AddRecent(spoken);
             Trace.Add(TraceStage.CacheHit, e.LineId, "spoken unit", null, $"spoken with line {head.LineId}");
             return;
         }
 
         var ctx = new UtteranceContext
         {
-            Event = e, Character = character, Key = prefetched?.Key ?? key, Line = line2,
+            Event = e, Character = character, Key = prefetched?.Key ?? key, Line = spoken,
             SpeakerAssignedAt = tSpeaker,
         };
 
@@ -547,7 +547,7 @@ public sealed class DubbingSession : IDisposable, IPlaybackPort
         // on an utterance the scheduler already knows.
         Scheduler.Submit(u);
 
-        AddRecent(line2);
+        AddRecent(spoken);
 
         // A curated pack line is chosen before anything else: it was timed to its
         // subtitle, which no synthesized voice is.
@@ -595,7 +595,7 @@ public sealed class DubbingSession : IDisposable, IPlaybackPort
         // actual scene change.
         if (prefetched != null)
         {
-            _prefetch.Remove(prefetchK);
+            _prefetch.Remove(prefetchKey);
             if (prefetched.FromCache) Metrics.Inc(ref Metrics.CacheHits); else Metrics.Inc(ref Metrics.PrefetchHits);
             Trace.Add(TraceStage.CacheHit, e.LineId, prefetched.FromCache ? "cache (prefetch)" : "prefetch", null);
             // Marked as from cache even for a fresh prefetch, so its playback lag is reported

@@ -113,7 +113,7 @@ public static class OcrLayout
             }
             sb.Append(text);
         }
-        var text2 = sb.ToString();
+        var joined = sb.ToString();
 
         var words = g.SelectMany(l => l.Words).ToList();
         var color = MeasureColor(image, words);
@@ -139,7 +139,7 @@ public static class OcrLayout
         var confidence = words.Count == 0 ? 0f : (float)letterWords / words.Count;
         return new OcrBlock
         {
-            Lines = g, Box = box, Text = text2, Color = color, LabelColor = labelColor,
+            Lines = g, Box = box, Text = joined, Color = color, LabelColor = labelColor,
             Confidence = confidence,
             LineHeight = g.Average(l => l.Box.H),
         };
