@@ -231,7 +231,8 @@ public sealed class DubbingSession : IDisposable, IPlaybackPort
         {
             _paused = paused;
             if (paused) Scheduler.StopAll("pausiert");
-            // The scheduler stays paused while the game is minimized with pause-when-minimized on, even after the user resumes.
+            // The scheduler stays paused while the game is minimized with pause-when-minimized on,
+            // even after the user resumes.
             Scheduler.Paused = paused || (_gameMinimized && _settings.PauseWhenMinimized);
         });
     }

@@ -654,7 +654,8 @@ public sealed class OcrSubtitleSource : SubtitleSourceBase
 
     public override IReadOnlyDictionary<string, string> Diagnostics()
     {
-        // The capture thread changes the regions and the per-region state while the debug view reads them.
+        // The capture thread changes the regions and the per-region state while the debug view
+        // reads them.
         lock (_regions) lock (_state) return CollectDiagnostics();
     }
 
