@@ -378,7 +378,7 @@ public static partial class GermanFrontend
         @"\G\s+(?:Er|Sie|Es|Der|Die|Das|Den|Dem|Ein|Eine|Einen|Danach|Dann|Später|Damals|Im|In|Am|Auch|Doch|Aber|Wir|Ich|Man|Dies|Diese|Dieser|Dieses|So|Heute|Seit|Bis|Nach|Vor|Als|Wenn|Weil|Hier|Dort|Zudem|Außerdem|Deshalb|Daher|Trotzdem|Jedoch|Allerdings)\b",
         RegexOptions.Compiled);
 
-    [GeneratedRegex(@"\b([01]?\d|2[0-4]):([0-5]\d)\b(?:\s*Uhr\b)?")]
+    [GeneratedRegex(@"\b(?!1:\d\d\b(?!\s*Uhr\b))([01]?\d|2[0-4]):([0-5]\d)\b(?:\s*Uhr\b)?")]
     private static partial Regex ClockRx();
 
     [GeneratedRegex(@"(?<![\w.,:])(\d+):(\d+)(?![\d:])")]
@@ -565,7 +565,8 @@ public static partial class GermanFrontend
         text = ClockRx().Replace(text, m =>
         {
             // Hours up to 24 are accepted and the minutes must have two digits. "1:05 Uhr" -> "ein
-            // Uhr fünf". ":00" drops the minutes: "15:00" -> "fünfzehn Uhr".
+            // Uhr fünf"; without "Uhr", "1:50" is left to the ratio rule as a scale. ":00" drops the
+            // minutes: "15:00" -> "fünfzehn Uhr".
             int h = int.Parse(m.Groups[1].Value);
             string minute = m.Groups[2].Value;
             return (h == 1 ? "ein" : Card(h)) + " Uhr" +

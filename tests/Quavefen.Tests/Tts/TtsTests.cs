@@ -70,6 +70,7 @@ public class FrontendTests
     [InlineData("Das ist z. B. gut.", "Das ist zum Beispiel gut.")]
     [InlineData("Kapitel 1/4 usw.", "Kapitel ein Viertel und so weiter.")]
     [InlineData("Es ist 19,95 % teurer.", "Es ist neunzehn Komma, neun fünf Prozent teurer.")]
+    [InlineData("Im Maßstab 1:50 gebaut, um 1:05 Uhr.", "Im Maßstab eins zu fünfzig gebaut, um ein Uhr fünf.")]
     public void GermanIsWrittenOutAsItIsRead(string text, string spoken) => Assert.Equal(spoken, GermanFrontend.Normalize(text));
 
     [Fact]
