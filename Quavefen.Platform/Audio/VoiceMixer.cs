@@ -155,8 +155,9 @@ public sealed class VoiceMixer
         for (int i = 0; i < buffer.Length; i++)
         {
             float x = buffer[i];
-            // Samples within ±0.98 pass unchanged. For example, 1.5 becomes about 0.905.
-            if (x > 0.98f || x < -0.98f) buffer[i] = MathF.Tanh(x);
+            // Samples within ±0.98 pass unchanged; beyond, the curve bends from 0.98 toward 1.0
+            // without a step. For example, 0.99 becomes about 0.989 and 1.5 about 1.0.
+            if (x > 0.98f || x < -0.98f) buffer[i] = MathF.CopySign(0.98f + 0.02f * MathF.Tanh((MathF.Abs(x) - 0.98f) / 0.02f), x);
         }
 
         Interlocked.Add(ref _framesRendered, frames);

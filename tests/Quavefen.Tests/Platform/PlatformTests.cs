@@ -39,6 +39,13 @@ public class MixerTests
         Assert.Equal(4800, a.PlayedFrames);
         Assert.Equal(2 * (2400 + 24), b.PlayedFrames);
         lock (started) Assert.Equal(["a", "b"], started.Order());
+
+        // Two loud voices summed just past the limiter's knee stay that loud.
+        var loud = new VoiceMixer();
+        foreach (var tag in new[] { "x", "y" }) { var item = loud.Create(48000, tag); item.Append(Enumerable.Repeat(0.495f, 960).ToArray()); item.Complete(); }
+        var mixed = new float[2 * 960];
+        loud.Render(mixed);
+        Assert.InRange(mixed[2 * 500], 0.98f, 1f);
     }
 
     [Fact]
